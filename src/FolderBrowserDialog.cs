@@ -18,7 +18,7 @@ namespace PelraRa
             return this.m_dialog.ShowDialog();
         }
 
-        public void Reset()
+        public override void Reset()
         {
             this.m_dialog.Reset();
         }
