@@ -47,7 +47,7 @@ namespace PelraRa
 				Rectangle r = new Rectangle( 0, 0, image.Width, image.Height );
 				// Centres a 32-pixel icon vertically: (44-32)/2-1 = 5.
 				r.Offset( 1, (HEIGHT - 32) / 2 - 1 );
-				arg.Graphics.DrawImage( image, r, 0, 0, r.Width, r.Height, GraphicsUnit.World, ia );
+				arg.Graphics.DrawImage( image, r, 0, 0, r.Width, r.Height, GraphicsUnit.Pixel, ia );
 			}
 
 			Font f = this.Font;
