@@ -537,6 +537,7 @@ namespace PelraRa
 
 		private void AlvaLin_Load(object sender, System.EventArgs e)
 		{
+			AlvaLin_Resize(this, e);
 			RefreshServicesList();
 			RefreshQueueList();
 			list_Refresh();

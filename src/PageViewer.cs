@@ -273,6 +273,7 @@ namespace PelraRa
 
         private void PageViewer_Load(object sender, EventArgs e)
         {
+            PageViewer_Resize(this, e);
             this.Text = doc.xml.DocumentElement.GetAttribute("title");
             open_page(start_page);
             BuildMenu();

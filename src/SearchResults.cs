@@ -129,6 +129,7 @@ namespace PelraRa
 
 		private void SearchResults_Load(object sender, System.EventArgs e)
 		{
+			SearchResults_Resize(this, e);
 			viewer.Focus();
 			menuNewSearch.Enabled = true;
 			menuStop.Enabled = false;

@@ -162,6 +162,7 @@ namespace PelraRa
 
 		private void TextViewer_Load(object sender, System.EventArgs e)
 		{
+			TextViewer_Resize(this, e);
 			// Load runs when the form is first shown, so article_id must already be set by
 			// setArticle for this item to be enabled.
 			this.mnuTTS.Enabled = this.article_id.Length > 0;

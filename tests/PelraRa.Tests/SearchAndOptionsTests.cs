@@ -1,0 +1,134 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using PelraRa;
+
+namespace PelraRa.Tests
+{
+	public class SearchAndOptionsTests
+	{
+		static void WaitForSearch(Form results)
+		{
+			while (!(bool)Ui.Get(results, "thread_is_done"))
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			Application.DoEvents();
+		}
+
+		static void Query(string text)
+		{
+			Ui.When("SearchQuery", delegate(Form f)
+			{
+				((TextBox)Ui.Get(f, "tbSearch")).Text = text;
+				Ui.Click(f, "menuSearch");
+			});
+		}
+
+		[Fact]
+		public void Search_lists_matching_articles_of_every_stored_issue_and_a_link_opens_its_page()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), "D1", "01/12/2026", "Daily", "muddy");
+			IssueFile.Make(Path.Combine(folder, "Daily 02-Dec-26.npfr"), "D1", "02/12/2026", "Daily", "clear");
+			SearchResults.p.found.Clear();
+			ArrayList links = new ArrayList();
+			string first = null, opened_at = null;
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuSearch");
+				f.Close();
+			});
+			Query("MUDDY");
+			Ui.When("SearchResults", delegate(Form f)
+			{
+				WaitForSearch(f);
+				first = Texts(f);
+				Ui.Click(f, "menuNewSearch");
+			});
+			Query("home team");
+			Ui.When("SearchResults", delegate(Form f)
+			{
+				WaitForSearch(f);
+				ViewerControl viewer = (ViewerControl)Ui.Get(f, "viewer");
+				Rectangle link = Rectangle.Empty;
+				foreach (object p in (ArrayList)Ui.Get(viewer, "pieces"))
+					if ((int)Ui.Get(p, "link") == 0)
+					{
+						links.Add(Ui.Get(p, "text"));
+						link = (Rectangle)Ui.Get(p, "rect");
+					}
+				Ui.Call(viewer, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, link.X + 1, link.Y + 1, 0));
+			});
+			Ui.When("PageViewer", delegate(Form f)
+			{
+				opened_at = ((MenuItem)Ui.Get(f, "menuPage")).Text;
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+
+			Assert.Contains("Daily 01/12/2026 Rivers rise", first);
+			Assert.DoesNotContain("02/12/2026", first);
+			Assert.Equal(new string[] { "Cup", "final" }, links.ToArray());
+			Assert.Equal("2 Back", opened_at);
+			Assert.True(File.Exists(Path.Combine(folder, "Daily 01-Dec-26.npfr")));
+		}
+
+		static string Texts(Form f)
+		{
+			string all = "";
+			foreach (object p in (ArrayList)Ui.Get(Ui.Get(f, "viewer"), "pieces"))
+				all += Ui.Get(p, "text") + " ";
+			return all;
+		}
+
+		[Fact]
+		public void Options_shows_and_saves_the_download_folder_limits_and_update_settings_for_the_next_start()
+		{
+			MainWindowTests.HomeWithService();
+			string shown = null;
+			string parent = Path.GetDirectoryName(Options.download_folder);
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuOptions");
+				f.Close();
+			});
+			Ui.When("OptionsForm", delegate(Form f)
+			{
+				shown = ((TextBox)Ui.Get(f, "tbDownloadFolder")).Text;
+				((TextBox)Ui.Get(f, "tbMaxIssues")).Text = "7";
+				((TextBox)Ui.Get(f, "tbMaxAtOnce")).Text = "0";
+				((TextBox)Ui.Get(f, "tbAutoUpdate")).Text = "30";
+				Ui.Call(Ui.Get(f, "chAutoUpdate"), "OnClick", EventArgs.Empty);
+				Ui.Call(Ui.Get(f, "chUpdateOnStart"), "OnClick", EventArgs.Empty);
+				((TabControl)Ui.Get(f, "tab")).SelectedIndex = 1;
+				((Button)Ui.Get(f, "bDLF")).PerformClick();
+				f.Close();
+			});
+			Ui.When("FolderBrowserForm", delegate(Form f)
+			{
+				ListBox folders = (ListBox)Ui.Get(f, "listFolders");
+				folders.SelectedIndex = folders.Items.IndexOf("..");
+				Ui.Call(f, "listFolders_Click", null, EventArgs.Empty);
+				Ui.Click(f, "menuOK");
+			});
+			Ui.Run(Ui.Main);
+
+			Options.max_issues_to_store = Options.max_issues_at_once = Options.auto_update_minutes = 0;
+			Options.auto_update = Options.update_on_start = false;
+			Options.init();
+			Assert.Equal(Path.Combine(parent, "Issues"), shown);
+			Assert.Equal(parent, Options.download_folder);
+			Assert.Equal(7, Options.max_issues_to_store);
+			Assert.Equal(5, Options.max_issues_at_once);
+			Assert.Equal(30, Options.auto_update_minutes);
+			Assert.True(Options.auto_update);
+			Assert.True(Options.update_on_start);
+		}
+	}
+}
