@@ -138,6 +138,20 @@ namespace PelraRa.Tests
 			((MenuItem)Get(o, menu)).PerformClick();
 		}
 
+		/// <summary>
+		/// Lets the main window's update run until it ends.
+		/// </summary>
+		public static void WaitForUpdate(Form main)
+		{
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (Get(main, "status").ToString() != "INIT" && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			Application.DoEvents();
+		}
+
 		public static string MessageText(Form box)
 		{
 			return (string)Get(box, "msgbox_text");
