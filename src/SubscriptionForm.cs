@@ -518,6 +518,8 @@ namespace PelraRa
 				if( ordered > 0 )
 					sMessage += ordered.ToString() + " latest issues requested." + "\n\r";
 
+				MessageBox.Show( sMessage );
+
 				// Set only when issues were ordered. An error skips this line and leaves
 				// need_update unchanged.
 				need_update = ordered > 0;

@@ -39,7 +39,7 @@ namespace PelraRa.Tests
 			return path;
 		}
 
-		static ArrayList Rows(Form main)
+		public static ArrayList Rows(Form main)
 		{
 			ArrayList rows = new ArrayList();
 			foreach (ItemControl ic in ((Panel)Ui.Get(main, "pMainScroll")).Controls)

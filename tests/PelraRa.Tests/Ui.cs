@@ -73,6 +73,8 @@ namespace PelraRa.Tests
 		}
 
 		static bool handling;
+		static Form posted;
+		static ArrayList answered = new ArrayList();
 
 		static void Failed(object sender, ThreadExceptionEventArgs e)
 		{
@@ -96,13 +98,14 @@ namespace PelraRa.Tests
 			foreach (Form f in Application.OpenForms)
 				if (f.Visible)
 					top = f;
-			if (top == null || top.GetType().Name != s.form_type)
+			if (top == null || top == posted || answered.Contains(top) || top.GetType().Name != s.form_type)
 				return;
 			steps.RemoveAt(0);
 			// Run outside the tick, so that the timer goes on ticking in any window it opens.
-			Form form = top;
+			Form form = posted = top;
 			form.BeginInvoke(new MethodInvoker(delegate
 			{
+				posted = null;
 				try { s.action(form); }
 				catch (Exception ex) { Fail(ex); }
 			}));
@@ -165,6 +168,7 @@ namespace PelraRa.Tests
 			When("MessageBoxForm", delegate(Form f)
 			{
 				texts.Add(MessageText(f));
+				answered.Add(f);
 				f.DialogResult = answer;
 			});
 		}
