@@ -1,0 +1,158 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+using PelraRa;
+
+namespace PelraRa.Tests
+{
+	/// <summary>
+	/// Update runs against the news service's stand-in.
+	/// </summary>
+	public class UpdateTests
+	{
+		static string Order(NewsService ns, Service s, string cid, string action)
+		{
+			return ns.Post("change-subscription", s, "<newspaper cid='" + cid + "'" + action + " send-latest-issue='" + (action == "" ? "1" : "0") + "'/>");
+		}
+
+		[Fact]
+		public void Update_queues_deletes_and_downloads_each_message_resuming_a_partial_file()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				Service s = ns.HomeWithService("pda");
+				Order(ns, s, "DAILY", " action='subscribe'");
+				ns.Publish("DAILY");
+				Order(ns, s, "EVENING", "");
+				string folder = Options.getServiceIssuesFolder(s.Name);
+				byte[] evening = ns.IssueFile("EVENING-20261202.npf");
+				string part = Path.Combine(folder, "Evening Post 02-Dec-26.npf.part");
+				// what is already there is kept and only the rest is asked for: a stand-in head shows it
+				byte[] head = new byte[100];
+				Directory.CreateDirectory(folder);
+				File.WriteAllBytes(part, head);
+				bool kept_awake = false, asleep_after = false;
+				ArrayList rows = null;
+				string status = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					kept_awake = ((Timer)Ui.Get(f, "timerKeepPower")).Enabled;
+					Ui.WaitForUpdate(f);
+					asleep_after = !((Timer)Ui.Get(f, "timerKeepPower")).Enabled;
+					status = ((Label)Ui.Get(f, "lStatus")).Text;
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.True(kept_awake);
+				Assert.True(asleep_after);
+				Assert.Equal("Done", status);
+				Assert.Contains("Daily Courier 03-Dec-26", rows.ToArray());
+				Assert.Contains("Evening Post 02-Dec-26", rows.ToArray());
+				byte[] resumed = (byte[])evening.Clone();
+				Array.Clear(resumed, 0, 100);
+				Assert.Equal(resumed, File.ReadAllBytes(Path.Combine(folder, "Evening Post 02-Dec-26.npf")));
+				Assert.False(File.Exists(part));
+				Assert.True(new MobileNewspaperFile().Open(Path.Combine(folder, "Daily Courier 03-Dec-26.npf"), false));
+				Assert.Empty(Directory.GetFiles(Options.queue_folder));
+				Assert.DoesNotContain("<message", ns.Post("get-messages", s, ""));
+			}
+		}
+
+		[Fact]
+		public void A_service_that_requires_a_newer_version_stops_the_run_with_its_message()
+		{
+			using (NewsService ns = new NewsService("--required-version 9.0.0"))
+			{
+				Service s = ns.HomeWithService("pda");
+				Order(ns, s, "EVENING", "");
+				string status = null;
+				bool shown = false;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					Ui.WaitForUpdate(f);
+					status = ((Label)Ui.Get(f, "lStatus")).Text;
+					shown = ((Panel)Ui.Get(f, "pStatus")).Visible;
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.Equal("New version of the AlvaLin is required! Please install at least version 9.0.0", status);
+				Assert.True(shown);
+				Assert.Contains("<message", ns.Post("get-messages", s, ""));
+			}
+		}
+
+		[Fact]
+		public void Abort_stops_a_run_and_Delete_drops_a_queued_message()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				Service s = ns.HomeWithService("pda");
+				Message m = new Message();
+				m.id = 99;
+				m.service_name = s.Name;
+				m.message_file_name = Path.Combine(Options.queue_folder, "99.xml");
+				m.parameters["title"] = "Evening Post";
+				m.parameters["issue-id"] = "EVENING20261202000000" + "00011001";
+				m.urls.Add(ns.Url + "issues/EVENING-20261202.npf");
+				m.flash();
+				ArrayList asked = new ArrayList();
+				string stopped = null;
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					Ui.Call(f, "pbAbort_Click", null, EventArgs.Empty);
+					stopped = Ui.Get(f, "status").ToString();
+					Ui.WaitForUpdate(f);
+					Ui.Call(f, "list_SelectIndex", 0);
+					Ui.Call(f, "AlvaLin_KeyDown", f, new KeyEventArgs(Keys.Return));
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Answer(asked, DialogResult.Yes);
+				Ui.Run(Ui.Main);
+
+				Assert.Equal("INIT", stopped);
+				Assert.Equal("Are you sure you DO NOT want to download 'Evening Post' 02-Dec-26 Waiting... ?", asked[0]);
+				Assert.Empty(rows);
+				Assert.False(File.Exists(m.message_file_name));
+			}
+		}
+
+		[Fact]
+		public void The_timer_starts_an_update_once_the_interval_has_passed()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				Service s = ns.HomeWithService("pda");
+				Order(ns, s, "HERALD", "");
+				Options.auto_update = true;
+				Options.auto_update_minutes = 5;
+				Options.flash();
+				bool early = true;
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
+					early = Ui.Get(f, "status").ToString() != "INIT";
+					typeof(AlvaLin).GetField("list_ipdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
+					Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
+					Ui.WaitForUpdate(f);
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.False(early);
+				Assert.Equal(new object[] { "Morning Herald 02-Dec-26" }, rows.ToArray());
+			}
+		}
+	}
+}
