@@ -24,9 +24,6 @@ namespace PelraRa.Tests
 			s.ActivationNumber = "A1";
 			s.Url = "https://127.0.0.1:1";
 			Options.services.Add(s);
-			Options.max_issues_to_store = 10;
-			Options.max_issues_at_once = 5;
-			Options.update_on_start = false;
 			Options.flash();
 			return Options.getServiceIssuesFolder("Daily");
 		}

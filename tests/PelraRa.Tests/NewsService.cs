@@ -19,7 +19,7 @@ namespace PelraRa.Tests
 
 		public NewsService(string args)
 		{
-			string root = AppDomain.CurrentDomain.BaseDirectory;
+			string root = Path.GetDirectoryName(typeof(NewsService).Assembly.Location);
 			while (!Directory.Exists(Path.Combine(root, "stubs")))
 				root = Path.GetDirectoryName(root.TrimEnd('/'));
 			ProcessStartInfo psi = new ProcessStartInfo("sh", "-c 'exec python3 stubs/newsservice/server.py --port 0 " + args + " 2>/dev/null'");
@@ -71,9 +71,6 @@ namespace PelraRa.Tests
 			Ui.NewHome();
 			Options.init();
 			Options.service_url = Url;
-			Options.max_issues_at_once = 5;
-			Options.max_issues_to_store = 10;
-			Options.update_on_start = Options.auto_update = false;
 			Options.flash();
 		}
 

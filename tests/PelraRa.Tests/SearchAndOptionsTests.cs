@@ -79,6 +79,50 @@ namespace PelraRa.Tests
 			Assert.True(File.Exists(Path.Combine(folder, "Daily 01-Dec-26.npfr")));
 		}
 
+		[Fact]
+		public void Stop_ends_a_running_search_and_says_so()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			for (int day = 1; day <= 20; day++)
+				IssueFile.Make(Path.Combine(folder, "Daily " + day.ToString("00") + "-Dec-26.npf"), "D1", day.ToString("00") + "/12/2026", "Daily", "muddy");
+			SearchResults.p.found.Clear();
+			string shown = null;
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuSearch");
+				f.Close();
+			});
+			Ui.When("SearchQuery", delegate(Form f)
+			{
+				// Stop comes as soon as the search has started
+				StopOnceStarted(SearchResults.p.me);
+				((TextBox)Ui.Get(f, "tbSearch")).Text = "home team";
+				Ui.Click(f, "menuSearch");
+			});
+			Ui.When("SearchResults", delegate(Form f)
+			{
+				WaitForSearch(f);
+				shown = Texts(f);
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+			Assert.Contains("Aborted by user...", shown);
+			Assert.True(SearchResults.p.found.Count < 20);
+		}
+
+		/// <summary>
+		/// Clicks Stop when the search shows its first article.
+		/// </summary>
+		static void StopOnceStarted(SearchResults results)
+		{
+			MenuItem stop = (MenuItem)Ui.Get(results, "menuStop");
+			results.viewer.Invalidated += new InvalidateEventHandler(delegate(object sender, InvalidateEventArgs e)
+			{
+				if (stop.Enabled)
+					stop.PerformClick();
+			});
+		}
+
 		static string Texts(Form f)
 		{
 			string all = "";

@@ -57,6 +57,11 @@ namespace PelraRa.Tests
 				try { body(); }
 				catch (Exception e) { if (failure == null) failure = e; }
 				timer.Stop();
+				// Mono's finalizer of an undisposed form fails at exit, so each is disposed here.
+				foreach (Form f in seen)
+					if (!f.IsDisposed)
+						f.Dispose();
+				seen.Clear();
 			}));
 			t.SetApartmentState(ApartmentState.STA);
 			t.Start();
@@ -75,6 +80,7 @@ namespace PelraRa.Tests
 		static bool handling;
 		static Form posted;
 		static ArrayList answered = new ArrayList();
+		static ArrayList seen = new ArrayList();
 
 		static void Failed(object sender, ThreadExceptionEventArgs e)
 		{
@@ -91,13 +97,17 @@ namespace PelraRa.Tests
 
 		static void Tick(object sender, EventArgs e)
 		{
+			Form top = null;
+			foreach (Form f in Application.OpenForms)
+			{
+				if (!seen.Contains(f))
+					seen.Add(f);
+				if (f.Visible)
+					top = f;
+			}
 			if (steps.Count == 0)
 				return;
 			Step s = (Step)steps[0];
-			Form top = null;
-			foreach (Form f in Application.OpenForms)
-				if (f.Visible)
-					top = f;
 			if (top == null || top == posted || answered.Contains(top) || top.GetType().Name != s.form_type)
 				return;
 			steps.RemoveAt(0);
@@ -183,6 +193,10 @@ namespace PelraRa.Tests
 			typeof(Options).GetField("folder", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, home);
 			typeof(Options).GetField("client_number", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			Options.my_country = null;
+			Options.max_issues_to_store = 10;
+			Options.max_issues_at_once = 5;
+			Options.update_on_start = Options.auto_update = Options.allow_automatic_GPRS = false;
+			Options.auto_update_minutes = 120;
 			return home;
 		}
 

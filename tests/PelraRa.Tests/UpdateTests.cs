@@ -127,6 +127,31 @@ namespace PelraRa.Tests
 		}
 
 		[Fact]
+		public void A_run_queues_no_more_than_the_issues_at_once_and_drops_the_oldest()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				Service s = ns.HomeWithService("pda");
+				Order(ns, s, "EVENING", "");
+				Order(ns, s, "HERALD", "");
+				Options.max_issues_at_once = 1;
+				Options.flash();
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					Ui.WaitForUpdate(f);
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.Equal(new object[] { "Morning Herald 02-Dec-26" }, rows.ToArray());
+				Assert.Empty(Directory.GetFiles(Options.queue_folder));
+			}
+		}
+
+		[Fact]
 		public void The_timer_starts_an_update_once_the_interval_has_passed()
 		{
 			using (NewsService ns = new NewsService())
