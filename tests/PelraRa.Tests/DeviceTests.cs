@@ -67,21 +67,26 @@ namespace PelraRa.Tests
 		}
 
 		/// <summary>
-		/// Starts with "Update on start" and cellular updates not allowed, over the adapter given;
-		/// returns whether an update ran, which shows as the status panel.
+		/// Starts with "Update on start", timed updates and cellular updates not allowed, over the
+		/// adapter given; says whether an update ran at start (it shows the status panel) and
+		/// whether one started when the timer ticked.
 		/// </summary>
-		static bool UpdateRunsOnStartOver(string adapter)
+		static string UpdatesOver(string adapter)
 		{
 			MainWindowTests.HomeWithService();
-			Options.update_on_start = true;
-			Options.allow_automatic_GPRS = false;
+			Options.update_on_start = Options.auto_update = true;
+			Options.auto_update_minutes = 5;
 			Options.service_url = "http://127.0.0.1:1/";
 			Options.flash();
 			Environment.SetEnvironmentVariable("ALVALIN_ADAPTER", adapter);
-			bool ran = false;
+			string ran = "";
 			Ui.When("AlvaLin", delegate(Form f)
 			{
-				ran = ((Panel)Ui.Get(f, "pStatus")).Visible;
+				ran += ((Panel)Ui.Get(f, "pStatus")).Visible ? "start " : "";
+				Ui.WaitForUpdate(f);
+				typeof(AlvaLin).GetField("list_ipdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
+				Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
+				ran += Ui.Get(f, "status").ToString() != "INIT" ? "timer" : "";
 				Ui.WaitForUpdate(f);
 				f.Close();
 			});
@@ -91,10 +96,10 @@ namespace PelraRa.Tests
 		}
 
 		[Fact]
-		public void Without_cellular_updates_the_update_on_start_runs_over_Ethernet_only()
+		public void Without_cellular_updates_the_updates_on_start_and_by_the_timer_run_over_Ethernet_only()
 		{
-			Assert.True(UpdateRunsOnStartOver("ethernet"));
-			Assert.False(UpdateRunsOnStartOver("cellular"));
+			Assert.Equal("start timer", UpdatesOver("ethernet"));
+			Assert.Equal("", UpdatesOver("cellular"));
 		}
 	}
 }
