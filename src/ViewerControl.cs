@@ -131,6 +131,7 @@ namespace PelraRa
 			Bitmap tmp = new Bitmap(1, 1);
 			Graphics g = Graphics.FromImage(tmp);
 			Font bold_font = BoldFont();
+			Font link_font = LinkFont();
 			int line_height = (int)g.MeasureString("Ag", bold_font).Height + 1;
 			int space = (int)(g.MeasureString("a a", Font).Width - g.MeasureString("aa", Font).Width);
 			int width = Width - 2 * MARGIN;
@@ -213,7 +214,7 @@ namespace PelraRa
 					p.text = text.Substring(start, i - start);
 					p.bold = bold;
 					p.link = link;
-					int w = (int)g.MeasureString(p.text, bold ? bold_font : (link >= 0 ? LinkFont() : Font)).Width;
+					int w = (int)g.MeasureString(p.text, bold ? bold_font : (link >= 0 ? link_font : Font)).Width;
 					int line_width = y < float_bottom ? width - float_width : width;
 					if(cx > MARGIN && cx + w > MARGIN + line_width)
 					{
