@@ -909,6 +909,7 @@ namespace PelraRa
 							{
 								if(stream != null) stream.Close();
 								if(res != null) res.Close();
+								if(current_file != null) current_file.Close();
 							}
 							catch(Exception) {}
 							current_url ++;
@@ -965,6 +966,7 @@ namespace PelraRa
 							{
 								if(stream != null) stream.Close();
 								if(res != null) res.Close();
+								if(current_file != null) current_file.Close();
 							}
 							catch(Exception) {}
 
@@ -1421,9 +1423,7 @@ namespace PelraRa
 				if(ic.message == null) // skip downloaded files
 					continue; 
 				Bitmap new_image = null;
-				if(m == null)
-					new_image = item_bitmaps[1];
-				else if(ic.message == m)
+				if(m != null && ic.message == m)
 				{
 					new_image = item_bitmaps[2];
 					ic.line2 = ic.message.GetIssueDate().ToString("dd-MMM-yy") +" Downloading...";
@@ -1732,9 +1732,8 @@ namespace PelraRa
 					{
 						if(MessageBox.Show("Are you sure you DO NOT want to download '"+item.line1+"' "+item.line2+" ?","Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)== DialogResult.Yes)
 						{
-							// Only a message that is not downloading right now is removed from the
-							// queue. The active one can only be dropped by cancelling the whole
-							// run.
+							// A message that is downloading right now is dropped only after the
+							// whole run is cancelled.
 							if(item.message != status_params.message)
 							{
 								lQueue.Items.Remove(item.message);
@@ -1748,6 +1747,9 @@ namespace PelraRa
 									error_text = "";
 									CancelProcess();
 									showStatusPanel(false);
+									lQueue.Items.Remove(item.message);
+									File.Delete(item.message.message_file_name);
+									this.list_Refresh();
 								}
 							}
 						}

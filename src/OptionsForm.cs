@@ -168,7 +168,7 @@ namespace PelraRa
             //
             this.bDLF.Location = new System.Drawing.Point(184, 32);
             this.bDLF.Name = "bDLF";
-            this.bDLF.Size = new System.Drawing.Size(40, 20);
+            this.bDLF.Size = new System.Drawing.Size(40, 23);
             this.bDLF.TabIndex = 4;
             this.bDLF.Text = "...";
             this.bDLF.Click += new System.EventHandler(this.bDLF_Click);
@@ -292,10 +292,9 @@ namespace PelraRa
             chAutoUpdate.Checked   = Options.auto_update;
             tbAutoUpdate.Text      = Options.auto_update_minutes.ToString();
             tbAutoUpdate.Enabled   = Options.auto_update;
-            // Load enables the cellular checkbox from timed update alone, ignoring update on
-            // start, so it can differ from what the check-state handlers would set until one of
-            // them fires.
-            chAllowGPRS.Enabled    = tbAutoUpdate.Enabled;
+            chAllowGPRS.Checked    = Options.allow_automatic_GPRS;
+            // The same rule as in the check-state handlers.
+            chAllowGPRS.Enabled    = Options.update_on_start | tbAutoUpdate.Enabled;
             RefreshList();
         }
 
@@ -441,9 +440,8 @@ namespace PelraRa
 
         private void chAllowGPRS_CheckStateChanged(object sender, System.EventArgs e)
         {
-            // Unlike the other handlers this one does not call Options.flash, so the setting is
-            // only persisted when some other change flashes it.
             Options.allow_automatic_GPRS = chAllowGPRS.Checked;
+            Options.flash();
         }
 
     }

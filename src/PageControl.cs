@@ -353,9 +353,9 @@ namespace PelraRa
 				region_source_width=Int32.Parse(sr[2]);
 
 
-			// This maps region units to unscrolled control pixels. In zoom mode the scale is 1, so
-			// image width is used.
-			double k_scale= zoom_mode ? (double)(image.Width)/region_source_width : (double)(Width)/region_source_width;
+			// This maps region units to unscrolled control pixels at the scale the page is drawn
+			// at (recalc_scale); in zoom mode the scale is 1.
+			double k_scale= (double)(image.Width)*scale/region_source_width;
 			if(parent.doc.xml!=null)
 			foreach(XmlNode articles_group in parent.doc.xml.DocumentElement.ChildNodes)
 			{				

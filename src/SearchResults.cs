@@ -187,17 +187,16 @@ namespace PelraRa
 						// writes that shared static and the UI thread reads it.
 						this.Invoke(this.RefreshDelegate);
 						// for each node
-						string s="";
+						string s=a;
 						int page=0;
-						// s ends up with the last text or file child. An article with neither
-						// keeps an empty s, and an empty query matches every article, since
-						// IndexOf("") is 0.
+						// s holds the title and every text or file child, one per line. An empty
+						// query matches every article, since IndexOf("") is 0.
 						foreach(XmlNode articleObj in node.ChildNodes)
 						{
 							if(articleObj.Name=="text")
-								s=articleObj.InnerText;
+								s+="\n"+articleObj.InnerText;
 							else if(articleObj.Name=="file")
-								s=doc.getResource(articleObj.InnerText, false);
+								s+="\n"+doc.getResource(articleObj.InnerText, false);
 							else if(articleObj.Name=="regions")
 							{
 								// ищем первый регион, чтобы определить страницу

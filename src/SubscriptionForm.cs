@@ -144,7 +144,7 @@ namespace PelraRa
             // 
             this.bCancel.Location = new System.Drawing.Point(111, 119);
             this.bCancel.Name = "bCancel";
-            this.bCancel.Size = new System.Drawing.Size(72, 20);
+            this.bCancel.Size = new System.Drawing.Size(72, 23);
             this.bCancel.TabIndex = 0;
             this.bCancel.Text = "Cancel";
             this.bCancel.Click += new System.EventHandler(this.bCancel_Click);
@@ -153,7 +153,7 @@ namespace PelraRa
             // 
             this.bOK.Location = new System.Drawing.Point(31, 119);
             this.bOK.Name = "bOK";
-            this.bOK.Size = new System.Drawing.Size(72, 20);
+            this.bOK.Size = new System.Drawing.Size(72, 23);
             this.bOK.TabIndex = 1;
             this.bOK.Text = "OK";
             this.bOK.Click += new System.EventHandler(this.bOK_Click);
@@ -209,6 +209,7 @@ namespace PelraRa
 		private void SubscriptionForm_Load( object sender, System.EventArgs e )
 		{
 			this.Text = service.Name;
+			SubscriptionForm_Resize(this, e);
 			RequestTheList();
 		}
 
@@ -520,9 +521,10 @@ namespace PelraRa
 
 				MessageBox.Show( sMessage );
 
-				// Set only when issues were ordered. An error skips this line and leaves
-				// need_update unchanged.
-				need_update = ordered > 0;
+				// Set once issues were ordered; a later send without orders, or an error, leaves
+				// it set.
+				if( ordered > 0 )
+					need_update = true;
 			}
 			catch( Exception e )
 			{

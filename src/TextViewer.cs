@@ -85,6 +85,7 @@ namespace PelraRa
             // toolBar1
             // 
             this.toolBar1.Name = "toolBar1";
+            this.toolBar1.Visible = false;
             this.toolBar1.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.toolBar1_ButtonClick);
             // 
             // sbViewer
@@ -101,7 +102,7 @@ namespace PelraRa
             this.ClientSize = new System.Drawing.Size(638, 455);
             this.Controls.Add(this.sbViewer);
             this.Controls.Add(this.toolBar1);
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.Menu = this.menu;
             this.Name = "TextViewer";
             this.Text = "TextViewer";

@@ -33,9 +33,17 @@ namespace PelraRa.Tests
 		/// </summary>
 		public static void Make(string path, string cid, string date, string title, string word)
 		{
+			Make(path, Layout, cid, date, title, word);
+		}
+
+		/// <summary>
+		/// As Make, with a layout of its own.
+		/// </summary>
+		public static void Make(string path, string layout, string cid, string date, string title, string word)
+		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			ZipOutputStream zip = new ZipOutputStream(File.Create(path));
-			Add(zip, "layout.xml", Encoding.UTF8.GetBytes(String.Format(Layout, cid, date, title, word)));
+			Add(zip, "layout.xml", Encoding.UTF8.GetBytes(String.Format(layout, cid, date, title, word)));
 			Add(zip, "pages/1.png", Page(Color.LightYellow));
 			Add(zip, "pages/2.png", Page(Color.LightBlue));
 			Add(zip, "texts/cup.txt", Encoding.UTF8.GetBytes("The home team won the cup."));

@@ -78,5 +78,82 @@ namespace PelraRa.Tests
 			Assert.True(scrolled);
 			Assert.Equal("2 Back", after_next);
 		}
+
+		/// <summary>
+		/// The issue with a second article on the first page, with no image, right under the
+		/// first one's text (100 400 400 100).
+		/// </summary>
+		static string Roads = IssueFile.Layout.Replace("</articles>", "<article title='Roads close' subtitle='' subsection='' byline='' dateline='' copyright=''>" +
+			"<regions><region page='1' rect='100 400 400 100' guid='g-roads' role='Text'/></regions><text>Roads shut.</text></article></articles>");
+
+		static void Read(Form main)
+		{
+			Ui.Call(main, "list_SelectIndex", 0);
+			Ui.Call(main, "AlvaLin_KeyDown", main, new KeyEventArgs(Keys.Return));
+			main.Close();
+		}
+
+		[Fact]
+		public void The_article_viewer_keeps_room_for_its_menu_shows_the_title_line_and_Close_returns_to_the_page()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), Roads, "D1", "01/12/2026", "Daily", "muddy");
+			string menu = null;
+			bool room = false, title_seen = false, back = false;
+			Ui.When("AlvaLin", Read);
+			Ui.When("PageViewer", delegate(Form f)
+			{
+				((MenuItem)Ui.Get(f, "menuArticles")).MenuItems[1].PerformClick();
+				back = f.Visible && Application.OpenForms.Count == 2;
+				f.Close();
+			});
+			Ui.When("TextViewer", delegate(Form f)
+			{
+				foreach (MenuItem mi in f.Menu.MenuItems)
+					menu += mi.Text + ";";
+				room = f.Height - f.ClientSize.Height >= SystemInformation.CaptionHeight + SystemInformation.MenuHeight;
+				ViewerControl viewer = (ViewerControl)Ui.Get(f, "viewer");
+				// the title's first word, in bold
+				Rectangle r = (Rectangle)Ui.Get(((ArrayList)Ui.Get(viewer, "pieces"))[0], "rect");
+				title_seen = f.GetChildAtPoint(new Point(viewer.Left + r.X + 1, viewer.Top + r.Y + 1), GetChildAtPointSkip.Invisible) == viewer;
+				Ui.Click(f, "mnuTTS");
+			});
+			Ui.Run(Ui.Main);
+
+			Assert.Equal("Close;Speech;", menu);
+			Assert.True(room);
+			Assert.True(title_seen);
+			Assert.True(back);
+		}
+
+		[Fact]
+		public void A_tap_selects_the_article_drawn_under_it_in_fit_and_in_zoom_mode()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), Roads, "D1", "01/12/2026", "Daily", "muddy");
+			string selected = "";
+			Ui.When("AlvaLin", Read);
+			Ui.When("PageViewer", delegate(Form f)
+			{
+				PageControl page = (PageControl)Ui.Get(f, "page");
+				for (int zoom = 0; zoom < 2; zoom++)
+				{
+					// the page is 1000 units wide and its image 500 pixels
+					double k = page.image.Width * page.scale / 1000;
+					foreach (int dy in new int[] { -3, 3 })
+					{
+						int y = (int)(400 * k) + dy - page.y_offset;
+						Ui.Call(page, "onMouseDown", page, new MouseEventArgs(MouseButtons.Left, 1, (int)(300 * k) - page.x_offset, y, 0));
+						XmlNode article = ((PageViewer)f).article_node;
+						selected += (article == null ? "none" : article.Attributes["title"].Value) + ";";
+					}
+					Ui.Call(f, "tbZoom_Click", null, EventArgs.Empty);
+				}
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+
+			Assert.Equal("Rivers rise;Roads close;Rivers rise;Roads close;", selected);
+		}
 	}
 }

@@ -174,5 +174,68 @@ namespace PelraRa.Tests
 			Assert.True(Options.auto_update);
 			Assert.True(Options.update_on_start);
 		}
+
+		[Fact]
+		public void Search_matches_an_articles_title_and_each_of_its_text_parts_and_an_empty_query_lists_all()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			// the second article gets a text part before its file
+			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), IssueFile.Layout.Replace("<file>", "<text>Kick-off at noon.</text><file>"), "D1", "01/12/2026", "Daily", "muddy");
+			SearchResults.p.found.Clear();
+			ArrayList shown = new ArrayList();
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuSearch");
+				f.Close();
+			});
+			foreach (string q in new string[] { "RISE", "noon", "" })
+			{
+				Query(q);
+				Ui.When("SearchResults", delegate(Form f)
+				{
+					WaitForSearch(f);
+					shown.Add(Texts(f));
+					if (shown.Count < 3)
+						Ui.Click(f, "menuNewSearch");
+					else
+						f.Close();
+				});
+			}
+			Ui.Run(Ui.Main);
+
+			Assert.Equal("Daily 01/12/2026 Rivers rise", ((string)shown[0]).Trim());
+			Assert.Equal("Daily 01/12/2026 Cup final", ((string)shown[1]).Trim());
+			Assert.Contains("Rivers rise", (string)shown[2]);
+			Assert.Contains("Cup final", (string)shown[2]);
+		}
+
+		[Fact]
+		public void Options_shows_the_saved_cellular_setting_enabled_by_update_on_start_and_saves_its_change()
+		{
+			MainWindowTests.HomeWithService();
+			Options.update_on_start = Options.allow_automatic_GPRS = true;
+			Options.flash();
+			bool shown = false, enabled = false;
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuOptions");
+				f.Close();
+			});
+			Ui.When("OptionsForm", delegate(Form f)
+			{
+				CheckBox cellular = (CheckBox)Ui.Get(f, "chAllowGPRS");
+				shown = cellular.Checked;
+				enabled = cellular.Enabled;
+				Ui.Call(cellular, "OnClick", EventArgs.Empty);
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+
+			Options.allow_automatic_GPRS = true;
+			Options.init();
+			Assert.True(shown);
+			Assert.True(enabled);
+			Assert.False(Options.allow_automatic_GPRS);
+		}
 	}
 }

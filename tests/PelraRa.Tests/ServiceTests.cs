@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
 using PelraRa;
@@ -169,6 +170,130 @@ namespace PelraRa.Tests
 
 				Assert.DoesNotContain("subscribed='1'", ns.Post("get-titles", s, ""));
 				Assert.DoesNotContain("<message", ns.Post("get-messages", s, ""));
+			}
+		}
+
+		[Fact]
+		public void An_order_sent_on_Apply_still_starts_the_update_after_a_later_send_on_close()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				ns.HomeWithService("pda");
+				ArrayList said = new ArrayList();
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuOrder");
+					Ui.WaitForUpdate(f);
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.When("SubscriptionForm", delegate(Form f)
+				{
+					Choose(f, 0, false, true);
+					Ui.Click(f, "menuUpdate");
+					Choose(f, 1, true, false);
+					f.Close();
+				});
+				Ui.Answer(said, DialogResult.OK);
+				Ui.Answer(said, DialogResult.OK);
+				Ui.Run(Ui.Main);
+
+				Assert.Equal(new object[] { "1 latest issues requested.\n\r", "1 new title subscribed.\n\r" }, said.ToArray());
+				Assert.Equal(new object[] { "Daily Courier 02-Dec-26" }, rows.ToArray());
+			}
+		}
+
+		[Fact]
+		public void The_order_window_shows_each_title_whole_in_a_list_across_the_form()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				ns.HomeWithService("pda");
+				bool whole = true, across = false;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuOrder");
+					f.Close();
+				});
+				Ui.When("SubscriptionForm", delegate(Form f)
+				{
+					Panel list = (Panel)Ui.Get(f, "pMain");
+					Panel rows = (Panel)Ui.Get(f, "pMainScroll");
+					foreach (Control c in rows.Controls)
+						if (c is ClickableLabel)
+						{
+							int right = Math.Min(Math.Min(c.Right, rows.Width) + rows.Left, list.Width);
+							whole &= rows.Left + c.Left + c.CreateGraphics().MeasureString(c.Text, c.Font).Width <= right;
+						}
+					across = list.Width + ((VScrollBar)Ui.Get(f, "sb")).Width >= f.ClientSize.Width;
+					Choose(f, 1, false, false);
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.True(whole);
+				Assert.True(across);
+			}
+		}
+
+		/// <summary>
+		/// How many dark pixels, such as those of its text, a control draws inside its frame.
+		/// </summary>
+		static int Ink(Control c)
+		{
+			Bitmap b = new Bitmap(c.Width, c.Height);
+			c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+			int dark = 0;
+			for (int x = 4; x < c.Width - 4; x++)
+				for (int y = 4; y < c.Height - 4; y++)
+				{
+					Color p = b.GetPixel(x, y);
+					if (p.R + p.G + p.B < 300)
+						dark++;
+				}
+			return dark;
+		}
+
+		[Fact]
+		public void The_title_dialog_and_the_download_folder_button_show_their_text_inside_their_panels()
+		{
+			using (NewsService ns = new NewsService())
+			{
+				ns.HomeWithService("pda");
+				ArrayList blank = new ArrayList();
+				bool inside = true;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuOrder");
+					Ui.Click(f, "menuOptions");
+					f.Close();
+				});
+				Ui.When("SubscriptionForm", delegate(Form f)
+				{
+					Ui.Call(f, "pb_OnClick", ((Panel)Ui.Get(f, "pMainScroll")).Controls[0], EventArgs.Empty);
+					Panel dialog = (Panel)Ui.Get(f, "pDialogInside");
+					foreach (Control c in dialog.Controls)
+					{
+						inside &= dialog.ClientRectangle.Contains(c.Bounds);
+						if (c is Button && Ink(c) == 0)
+							blank.Add(c.Text);
+					}
+					Ui.Call(f, "bCancel_Click", null, EventArgs.Empty);
+					f.Close();
+				});
+				Ui.When("OptionsForm", delegate(Form f)
+				{
+					((TabControl)Ui.Get(f, "tab")).SelectedIndex = 1;
+					Application.DoEvents();
+					if (Ink((Button)Ui.Get(f, "bDLF")) == 0)
+						blank.Add("...");
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.Empty(blank);
+				Assert.True(inside);
 			}
 		}
 	}

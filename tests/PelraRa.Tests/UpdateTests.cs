@@ -88,29 +88,97 @@ namespace PelraRa.Tests
 			}
 		}
 
+		/// <summary>
+		/// Queues a message of the Evening Post issue of 02-Dec-26, to be downloaded from url.
+		/// </summary>
+		static Message Queue(Service s, string url)
+		{
+			Message m = new Message();
+			m.id = 99;
+			m.service_name = s.Name;
+			m.message_file_name = Path.Combine(Options.queue_folder, "99.xml");
+			m.parameters["title"] = "Evening Post";
+			m.parameters["issue-id"] = "EVENING20261202000000" + "00011001";
+			m.urls.Add(url);
+			m.flash();
+			return m;
+		}
+
+		/// <summary>
+		/// Lets the main window's update run until its first row says it is downloading.
+		/// </summary>
+		static void WaitForDownloading(Form main)
+		{
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (!MainWindowTests.Rows(main)[0].ToString().EndsWith("Downloading...") && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(20);
+			}
+		}
+
 		[Fact]
-		public void Abort_stops_a_run_and_Delete_drops_a_queued_message()
+		public void After_a_failed_GET_the_next_Update_resumes_the_partial_file_and_the_issue_opens()
 		{
 			using (NewsService ns = new NewsService())
+			using (IssueServer files = new IssueServer(ns.IssueFile("EVENING-20261202.npf")))
 			{
 				Service s = ns.HomeWithService("pda");
-				Message m = new Message();
-				m.id = 99;
-				m.service_name = s.Name;
-				m.message_file_name = Path.Combine(Options.queue_folder, "99.xml");
-				m.parameters["title"] = "Evening Post";
-				m.parameters["issue-id"] = "EVENING20261202000000" + "00011001";
-				m.urls.Add(ns.Url + "issues/EVENING-20261202.npf");
-				m.flash();
+				Queue(s, files.Url + "EVENING-20261202.npf");
+				files.FailingGets = 1;
+				string folder = Options.getServiceIssuesFolder(s.Name);
+				Directory.CreateDirectory(folder);
+				byte[] head = new byte[100];
+				Array.Copy(ns.IssueFile("EVENING-20261202.npf"), head, 100);
+				File.WriteAllBytes(Path.Combine(folder, "Evening Post 02-Dec-26.npf.part"), head);
+				string failed = null, done = null;
+				bool opened = false;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					Ui.WaitForUpdate(f);
+					failed = ((Label)Ui.Get(f, "lStatus")).Text;
+					Ui.Click(f, "menuUpdate");
+					Ui.WaitForUpdate(f);
+					done = ((Label)Ui.Get(f, "lStatus")).Text;
+					Assert.Equal(new object[] { "Evening Post 02-Dec-26" }, MainWindowTests.Rows(f).ToArray());
+					Ui.Call(f, "list_SelectIndex", 0);
+					Ui.Call(f, "AlvaLin_KeyDown", f, new KeyEventArgs(Keys.Return));
+					f.Close();
+				});
+				Ui.When("PageViewer", delegate(Form f)
+				{
+					opened = true;
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.Contains("(500)", failed);
+				Assert.Equal("Done", done);
+				Assert.Equal(new object[] { "bytes=100-", "bytes=100-" }, files.Ranges.ToArray());
+				Assert.True(opened);
+			}
+		}
+
+		[Fact]
+		public void Abort_during_a_download_leaves_the_rows_waiting_and_Delete_drops_a_queued_message()
+		{
+			using (NewsService ns = new NewsService())
+			using (IssueServer files = new IssueServer(new byte[10]))
+			{
+				Service s = ns.HomeWithService("pda");
+				Message m = Queue(s, files.Url + "e.npf");
+				Order(ns, s, "HERALD", "");
+				files.Go.Reset();
 				ArrayList asked = new ArrayList();
 				string stopped = null;
 				ArrayList rows = null;
 				Ui.When("AlvaLin", delegate(Form f)
 				{
 					Ui.Click(f, "menuUpdate");
+					WaitForDownloading(f);
 					Ui.Call(f, "pbAbort_Click", null, EventArgs.Empty);
 					stopped = Ui.Get(f, "status").ToString();
-					Ui.WaitForUpdate(f);
 					Ui.Call(f, "list_SelectIndex", 0);
 					Ui.Call(f, "AlvaLin_KeyDown", f, new KeyEventArgs(Keys.Return));
 					rows = MainWindowTests.Rows(f);
@@ -121,7 +189,41 @@ namespace PelraRa.Tests
 
 				Assert.Equal("INIT", stopped);
 				Assert.Equal("Are you sure you DO NOT want to download 'Evening Post' 02-Dec-26 Waiting... ?", asked[0]);
-				Assert.Empty(rows);
+				Assert.Equal(new object[] { "Morning Herald 02-Dec-26 Waiting..." }, rows.ToArray());
+				Assert.False(File.Exists(m.message_file_name));
+			}
+		}
+
+		[Fact]
+		public void Delete_of_the_issue_being_downloaded_cancels_the_run_and_drops_it_from_the_queue()
+		{
+			using (NewsService ns = new NewsService())
+			using (IssueServer files = new IssueServer(new byte[10]))
+			{
+				Service s = ns.HomeWithService("pda");
+				Message m = Queue(s, files.Url + "e.npf");
+				Order(ns, s, "HERALD", "");
+				files.Go.Reset();
+				ArrayList asked = new ArrayList();
+				int queued = -1;
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					WaitForDownloading(f);
+					Ui.Call(f, "list_SelectIndex", 0);
+					Ui.Call(f, "AlvaLin_KeyDown", f, new KeyEventArgs(Keys.Return));
+					queued = ((ListBox)Ui.Get(f, "lQueue")).Items.Count;
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Answer(asked, DialogResult.Yes);
+				Ui.Answer(asked, DialogResult.Yes);
+				Ui.Run(Ui.Main);
+
+				Assert.Equal("The message is currently downloading. Do you want to cancel the downloading process ?", asked[1]);
+				Assert.Equal(1, queued);
+				Assert.Equal(new object[] { "Morning Herald 02-Dec-26 Waiting..." }, rows.ToArray());
 				Assert.False(File.Exists(m.message_file_name));
 			}
 		}
