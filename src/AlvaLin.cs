@@ -1734,24 +1734,17 @@ namespace PelraRa
 						{
 							// A message that is downloading right now is dropped only after the
 							// whole run is cancelled.
-							if(item.message != status_params.message)
+							if(item.message == status_params.message)
 							{
-								lQueue.Items.Remove(item.message);
-								File.Delete(item.message.message_file_name);
-								this.list_Refresh();
+								if(MessageBox.Show("The message is currently downloading. Do you want to cancel the downloading process ?","Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!= DialogResult.Yes)
+									break;
+								error_text = "";
+								CancelProcess();
+								showStatusPanel(false);
 							}
-							else
-							{
-								if(MessageBox.Show("The message is currently downloading. Do you want to cancel the downloading process ?","Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)== DialogResult.Yes)
-								{
-									error_text = "";
-									CancelProcess();
-									showStatusPanel(false);
-									lQueue.Items.Remove(item.message);
-									File.Delete(item.message.message_file_name);
-									this.list_Refresh();
-								}
-							}
+							lQueue.Items.Remove(item.message);
+							File.Delete(item.message.message_file_name);
+							this.list_Refresh();
 						}
 					}
 					break;

@@ -86,7 +86,10 @@ namespace PelraRa.Tests
 		static string Roads = IssueFile.Layout.Replace("</articles>", "<article title='Roads close' subtitle='' subsection='' byline='' dateline='' copyright=''>" +
 			"<regions><region page='1' rect='100 400 400 100' guid='g-roads' role='Text'/></regions><text>Roads shut.</text></article></articles>");
 
-		static void Read(Form main)
+		/// <summary>
+		/// Reads the first row's issue and closes the main window behind its viewer.
+		/// </summary>
+		public static void Read(Form main)
 		{
 			Ui.Call(main, "list_SelectIndex", 0);
 			Ui.Call(main, "AlvaLin_KeyDown", main, new KeyEventArgs(Keys.Return));

@@ -142,9 +142,7 @@ namespace PelraRa.Tests
 					Ui.WaitForUpdate(f);
 					done = ((Label)Ui.Get(f, "lStatus")).Text;
 					Assert.Equal(new object[] { "Evening Post 02-Dec-26" }, MainWindowTests.Rows(f).ToArray());
-					Ui.Call(f, "list_SelectIndex", 0);
-					Ui.Call(f, "AlvaLin_KeyDown", f, new KeyEventArgs(Keys.Return));
-					f.Close();
+					ReaderTests.Read(f);
 				});
 				Ui.When("PageViewer", delegate(Form f)
 				{
