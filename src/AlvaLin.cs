@@ -1423,7 +1423,7 @@ namespace PelraRa
 				if(ic.message == null) // skip downloaded files
 					continue; 
 				Bitmap new_image = null;
-				if(m != null && ic.message == m)
+				if(ic.message == m)
 				{
 					new_image = item_bitmaps[2];
 					ic.line2 = ic.message.GetIssueDate().ToString("dd-MMM-yy") +" Downloading...";
