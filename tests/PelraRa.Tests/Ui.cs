@@ -151,17 +151,27 @@ namespace PelraRa.Tests
 			((MenuItem)Get(o, menu)).PerformClick();
 		}
 
+		public delegate bool Condition();
+
+		/// <summary>
+		/// Lets the forms run until condition holds, for 30 seconds at the most.
+		/// </summary>
+		public static void Until(Condition condition)
+		{
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (!condition() && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+		}
+
 		/// <summary>
 		/// Lets the main window's update run until it ends.
 		/// </summary>
 		public static void WaitForUpdate(Form main)
 		{
-			DateTime end = DateTime.Now.AddSeconds(30);
-			while (Get(main, "status").ToString() != "INIT" && DateTime.Now < end)
-			{
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
+			Until(delegate { return Get(main, "status").ToString() == "INIT"; });
 			Application.DoEvents();
 		}
 

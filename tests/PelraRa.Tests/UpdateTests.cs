@@ -109,12 +109,7 @@ namespace PelraRa.Tests
 		/// </summary>
 		static void WaitForDownloading(Form main)
 		{
-			DateTime end = DateTime.Now.AddSeconds(30);
-			while (!MainWindowTests.Rows(main)[0].ToString().EndsWith("Downloading...") && DateTime.Now < end)
-			{
-				Application.DoEvents();
-				System.Threading.Thread.Sleep(20);
-			}
+			Ui.Until(delegate { return MainWindowTests.Rows(main)[0].ToString().EndsWith("Downloading..."); });
 		}
 
 		[Fact]
