@@ -86,7 +86,8 @@ namespace PelraRa.Tests
 				Ui.WaitForUpdate(f);
 				typeof(AlvaLin).GetField("list_ipdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
 				Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
-				ran += Ui.Get(f, "status").ToString() != "INIT" ? "timer" : "";
+				// A run started by the tick stamps list_ipdate; one that fails at once is back at INIT already.
+				ran += (DateTime)Ui.Get(f, "list_ipdate") > DateTime.Now.AddMinutes(-1) ? "timer" : "";
 				Ui.WaitForUpdate(f);
 				f.Close();
 			});
