@@ -815,8 +815,8 @@ namespace PelraRa
 					// The HEAD response gives the full size of the issue. For example, a
 					// 512000-byte .part file against a Content-Length of 1024000 shows 50%. If the
 					// .part file is already at least that long, the queue entry and its .xml file
-					// are dropped and the next message starts. Otherwise a GET is sent for the
-					// rest of the file.
+					// are dropped, the .part file takes the final name and the next message starts
+					// at its first URL. Otherwise a GET is sent for the rest of the file.
 					case ES.GET_LENGTH_GET_RESPONSE:
 					{
 						try
@@ -833,6 +833,9 @@ namespace PelraRa
 								this.Invoke( new RemoveFirstMessageDelegate(RemoveFirstMessageProc), new object[]{});
 								File.Delete(first_message.message_file_name);
 								current_file.Close();
+								File.Move(first_message.getFileName()+".part",first_message.getFileName());
+								this.Invoke(ListUpdateDelegate);
+								current_url = 0;
 								StartDownloading();
 								error_text = "";
 							}
@@ -933,7 +936,8 @@ namespace PelraRa
 							}
 							// A finished download removes the queue entry and its .xml file, then
 							// renames the .part file to the final name. Only after the rename does
-							// the stored-issue list refresh and the next message start.
+							// the stored-issue list refresh and the next message start, at its
+							// first URL.
 							if(current_file.Length >= current_file_length)
 							{
 								Message first_message = (Message)this.Invoke( new GetFirstMessageDelegate(GetFirstMessageProc), new object[]{});
@@ -945,6 +949,7 @@ namespace PelraRa
 								res.Close();
 								File.Move(first_message.getFileName()+".part",first_message.getFileName());
 								this.Invoke(ListUpdateDelegate);
+								current_url = 0;
 								StartDownloading();
 							}
 							else if(readed == 0)
@@ -1221,6 +1226,7 @@ namespace PelraRa
 			}catch(Exception e)
 			{
 				this.error_text = e.Message;
+				if(current_file != null) current_file.Close();
 				CancelProcessSafe();
 			}
 		}
@@ -1443,8 +1449,8 @@ namespace PelraRa
 		/// <summary>
 		/// Rebuilds the list for the selected service. Queued messages come first, then stored
 		/// issues, newest creation time first. Issues beyond Options.max_issues_to_store are
-		/// deleted from disk, oldest first. Existing item controls are reused, and extra ones are
-		/// removed.
+		/// deleted from disk, oldest first. The old item controls are disposed and a new one is made
+		/// for each row.
 		/// </summary>
 		private void list_Refresh()
 		{
@@ -1456,7 +1462,11 @@ namespace PelraRa
 			ArrayList fileNames = new ArrayList();
 			ArrayList creationTimes = new ArrayList();
 
+			// The old rows are disposed, not only removed, so their window handles are freed.
+			ArrayList old_rows = new ArrayList(pMainScroll.Controls);
 			pMainScroll.Controls.Clear();
+			foreach(Control row in old_rows)
+				row.Dispose();
 
 			try
 			{

@@ -36,7 +36,7 @@ namespace PelraRa
 		{
 			base.OnPaint( arg );
 
-			arg.Graphics.DrawLine( new Pen( Color.White ), 0, 0, Width, 0 );
+			arg.Graphics.DrawLine( Pens.White, 0, 0, Width, 0 );
 			
 			if( image != null )
 			{
@@ -48,6 +48,7 @@ namespace PelraRa
 				// Centres a 32-pixel icon vertically: (44-32)/2-1 = 5.
 				r.Offset( 1, (HEIGHT - 32) / 2 - 1 );
 				arg.Graphics.DrawImage( image, r, 0, 0, r.Width, r.Height, GraphicsUnit.Pixel, ia );
+				ia.Dispose();
 			}
 
 			Font f = this.Font;
@@ -55,13 +56,17 @@ namespace PelraRa
 			if( file != null && !file.EndsWith("r") )
 				f = new Font( this.Font.Name, this.Font.Size, FontStyle.Bold );
 
+			SolidBrush brush = new SolidBrush( ForeColor );
 			arg.Graphics.DrawString( line1, f, 
-				new SolidBrush( ForeColor ), 33+1, 2 );
+				brush, 33+1, 2 );
 			arg.Graphics.DrawString( line2, f, 
-				new SolidBrush( ForeColor ), 33+1, 17+1 );
+				brush, 33+1, 17+1 );
+			brush.Dispose();
+			if( f != this.Font )
+				f.Dispose();
 
-			arg.Graphics.DrawLine( new Pen( Color.Black ), 0, Height - 2, Width, Height - 2 );
-			arg.Graphics.DrawLine( new Pen( Color.Gray ), 0, Height - 1, Width, Height - 1 );
+			arg.Graphics.DrawLine( Pens.Black, 0, Height - 2, Width, Height - 2 );
+			arg.Graphics.DrawLine( Pens.Gray, 0, Height - 1, Width, Height - 1 );
 
 			if( selected )
 			{
@@ -73,7 +78,7 @@ namespace PelraRa
 					if( i == action_index )
 					{
 						r.Inflate( 2, 2 );
-						arg.Graphics.DrawRectangle( new Pen( Color.Black ), r );
+						arg.Graphics.DrawRectangle( Pens.Black, r );
 					}
 				}
 			}

@@ -49,10 +49,16 @@ namespace PelraRa
 			if (waiting_cursor)
 				Cursor.Current = Cursors.WaitCursor;
 
+			// Nothing of an issue opened before stays: neither its layout nor its page count.
+			this.xml = null;
+			this.n_pages = 0;
+
+            ZipInputStream
+                s = null;
+
 			try
 			{
-                ZipInputStream
-                    s = new ZipInputStream(File.OpenRead(filename));
+                s = new ZipInputStream(File.OpenRead(filename));
 
                 ZipEntry
                     theEntry;
@@ -100,6 +106,8 @@ namespace PelraRa
 
 			catch (System.Exception ex)
 			{
+				if (s != null)
+					s.Close();
 				if (waiting_cursor)
 					Cursor.Current = Cursors.Default;
 				if (waiting_cursor)
@@ -118,6 +126,7 @@ namespace PelraRa
 		{
 			this.filename = null;
 			this.xml = null;
+			this.n_pages = 0;
 			
 			return true;
 		}
@@ -147,8 +156,8 @@ namespace PelraRa
 
 		public int getNumberOfPages()
 		{
-			// The count is cached once it is above zero. A layout with no pages is counted again
-			// on every call.
+			// The count is cached once it is above zero, until the next Open or Close. A layout
+			// with no pages is counted again on every call.
 			if (this.n_pages > 0)
 				return this.n_pages;
 

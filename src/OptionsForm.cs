@@ -304,6 +304,7 @@ namespace PelraRa
             // existing one.
             AuthorizationForm f = new AuthorizationForm(-1);
             f.ShowDialog();
+            f.Dispose();
             // The list is rebuilt after the dialog closes because it may have added or removed
             // services.
             RefreshList();
@@ -316,6 +317,7 @@ namespace PelraRa
             // item is selected.
             AuthorizationForm f = new AuthorizationForm(listServices.SelectedIndex);
             f.ShowDialog();
+            f.Dispose();
             RefreshList();
         }
 
@@ -361,6 +363,7 @@ namespace PelraRa
                 tbDownloadFolder.Text = Options.download_folder;
                 Options.flash();
             }
+            f.Dispose();
         }
 
         private void tabServices_EnabledChanged(object sender, System.EventArgs e)

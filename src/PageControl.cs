@@ -80,11 +80,14 @@ namespace PelraRa
 			recalc_scroll_bars();
 			// Offsets are clamped to the new scaled size after the scrollbars are rebuilt, so the
 			// Value assignments below stay in range. The outer Max keeps the offset at 0 when the
-			// page is smaller than the view.
-			x_offset=Math.Max(0,Math.Min(x_offset,(int)(image.Width*scale)-Width));
-			y_offset=Math.Max(0,Math.Min(y_offset,(int)(image.Height*scale)-Height));
-			hsb.Value=x_offset;
-			vsb.Value=y_offset;
+			// page is smaller than the view. Without a page there is nothing to clamp.
+			if(image!=null)
+			{
+				x_offset=Math.Max(0,Math.Min(x_offset,(int)(image.Width*scale)-Width));
+				y_offset=Math.Max(0,Math.Min(y_offset,(int)(image.Height*scale)-Height));
+				hsb.Value=x_offset;
+				vsb.Value=y_offset;
+			}
 			Invalidate();
 		}
 
@@ -117,8 +120,8 @@ namespace PelraRa
 			if(i!=null)
 			{
 				fg_image=i;
-				Invalidate();
 			}
+			Invalidate();
 		}
 
 		public void SetForegroundTrColor(Color tr)
@@ -146,10 +149,10 @@ namespace PelraRa
 				vsb.Left=Width-vsb.Width;
 				vsb.Height=Height;
 				// The highest Value a scrollbar reaches is Maximum - LargeChange + 1, so this
-				// makes the last reachable offset exactly the scaled page size minus the view.
-				// Example: scaled height 1000, Height 400, step 24 gives Maximum 623 and a last
-				// Value of 600.
-				vsb.Maximum=(int)(image.Height*scale)-Height+SCROLL_DELTA-1;
+				// makes the last reachable offset exactly the scaled page size minus the view, or
+				// 0 for a page shorter than the view. Example: scaled height 1000, Height 400,
+				// step 24 gives Maximum 623 and a last Value of 600.
+				vsb.Maximum=Math.Max(0,(int)(image.Height*scale)-Height)+SCROLL_DELTA-1;
 				vsb.Visible=(int)(image.Height*scale)>Height;
 				vsb.SmallChange=8;
 				vsb.LargeChange=SCROLL_DELTA;
@@ -157,7 +160,7 @@ namespace PelraRa
 				// horizontal scrollbar
 				hsb.Top=Height-hsb.Height;
 				hsb.Width=Width;
-				hsb.Maximum=(int)(image.Width*scale)-Width+SCROLL_DELTA-1;
+				hsb.Maximum=Math.Max(0,(int)(image.Width*scale)-Width)+SCROLL_DELTA-1;
 				hsb.Visible=(int)(image.Width*scale)>Width;
 				hsb.SmallChange=8;
 				hsb.LargeChange=SCROLL_DELTA;
@@ -198,7 +201,7 @@ namespace PelraRa
 
 		/// <summary>
 		/// Skipping the background erase avoids a white flash under the full-page draw. OnPaint
-		/// clears the area itself when there is no image.
+		/// clears the area itself when there is no image, and what a smaller page leaves uncovered.
 		/// </summary>
 		protected override void OnPaintBackground(PaintEventArgs arg)
 		{
@@ -213,6 +216,9 @@ namespace PelraRa
 				Rectangle r1=new Rectangle(0,0,image.Width,image.Height);
 				Rectangle r2=new Rectangle(-x_offset,-y_offset,(int)(image.Width*scale),(int)(image.Height*scale));
 				arg.Graphics.DrawImage(image,r2,r1,GraphicsUnit.Pixel);
+				// What the page leaves uncovered at the right and at the bottom is erased.
+				arg.Graphics.FillRectangle(Brushes.White,r2.Right,0,Width,Height);
+				arg.Graphics.FillRectangle(Brushes.White,0,r2.Bottom,Width,Height);
 
 				if(fg_image!=null)
 				{
@@ -220,6 +226,7 @@ namespace PelraRa
 					// Pixels of tr_color become transparent, so the foreground overlays the page.
 					ia.SetColorKey(tr_color,tr_color);
 					arg.Graphics.DrawImage(fg_image, r2, r1.X, r1.Y, r1.Width, r1.Height, GraphicsUnit.Pixel, ia);
+					ia.Dispose();
 				}
 			
 				// отображаем выделенный участок
@@ -243,12 +250,14 @@ namespace PelraRa
 						Color tr=image.GetPixel(0,0);
 						ia.SetColorKey(tr,tr);
 						arg.Graphics.DrawImage(image, r2, r1.X, r1.Y, r1.Width, r1.Height, GraphicsUnit.Pixel, ia);
+						ia.Dispose();
 
 						if(fg_image!=null)
 						{
 							ia=new ImageAttributes();
 							ia.SetColorKey(tr_color,tr_color);
 							arg.Graphics.DrawImage(fg_image, r2, r1.X, r1.Y, r1.Width, r1.Height, GraphicsUnit.Pixel, ia);
+							ia.Dispose();
 						}
 					}
 				}
@@ -266,7 +275,7 @@ namespace PelraRa
 			// сдвиг не должен выходить за конец страницы
 			if(image!=null)
 			{ 
-				int new_y_offset=Math.Min(y_offset+SCROLL_DELTA, (int)(image.Height*scale)-Height);
+				int new_y_offset=Math.Max(0,Math.Min(y_offset+SCROLL_DELTA, (int)(image.Height*scale)-Height));
 				if(y_offset!=new_y_offset)
 				{
 					y_offset=new_y_offset;
@@ -283,7 +292,7 @@ namespace PelraRa
 		{
 			if(image!=null && zoom_mode)
 			{ 
-				int new_x_offset=Math.Min(x_offset+SCROLL_DELTA, (int)(image.Width*scale)-Width);
+				int new_x_offset=Math.Max(0,Math.Min(x_offset+SCROLL_DELTA, (int)(image.Width*scale)-Width));
 				if(x_offset!=new_x_offset)
 				{
 					x_offset=new_x_offset;
@@ -433,10 +442,18 @@ namespace PelraRa
 								string[] sc=val.Split(' ');
 								if(sc.Length==4)
 								{
-									Rectangle r = new Rectangle(Int32.Parse(sc[0]),
-													Int32.Parse(sc[1]),
-													Int32.Parse(sc[2]),
-													Int32.Parse(sc[3]));
+									// As in the first pass, a rect that fails to parse stays empty.
+									Rectangle r = new Rectangle(0,0,0,0);
+									try
+									{
+										r = new Rectangle(Int32.Parse(sc[0]),
+														Int32.Parse(sc[1]),
+														Int32.Parse(sc[2]),
+														Int32.Parse(sc[3]));
+									}
+									catch
+									{
+									}
 
 									// Selections are kept in image pixels, and OnPaint applies the
 									// current scale. This lets them survive zoom and resize.

@@ -421,11 +421,13 @@ namespace PelraRa
 
         void OpenArticle(XmlNode article)
         {
-            // The viewer is modal. The reference is dropped and a collection forced afterwards so
-            // the article view's memory is reclaimed before reading continues on a small device.
+            // The viewer is modal. It is disposed, the reference dropped and a collection forced
+            // afterwards so the article view's memory is reclaimed before reading continues on a
+            // small device.
             TextViewer tv = new TextViewer(doc);
             tv.setArticle(page_node, article, page.image);
             tv.ShowDialog();
+            tv.Dispose();
             tv = null;
             GC.Collect();
         }

@@ -51,16 +51,22 @@ namespace PelraRa
   /// </summary>
   public static bool CreateProcess(String ExeName, String CmdLine, ProcessInfo pi)
   {
+   // Handles that the caller did not ask for are closed once the process has started.
+   bool close_handles = pi == null;
    if (pi == null)
    {
     pi = new ProcessInfo();
    }
    // The 128-byte array serves as the startup-information buffer passed to the native call.
    byte[] sia = new byte[128];
-   // The native call's result is not checked, so this method returns true even when the process
-   // did not start.
-   CreateProcess(ExeName, CmdLine, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, IntPtr.Zero, sia, pi);
-   return true;
+   // The native call's result is returned: false when the process did not start.
+   bool started = CreateProcess(ExeName, CmdLine, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, IntPtr.Zero, sia, pi);
+   if (started && close_handles)
+   {
+    CloseHandle(pi.hProcess);
+    CloseHandle(pi.hThread);
+   }
+   return started;
   }
 
  }

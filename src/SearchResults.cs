@@ -233,6 +233,7 @@ namespace PelraRa
 		public void run()
 		{
 			thread_is_done=false;
+			string error="";
 			try
 			{
 				// if we need to search all issues
@@ -277,10 +278,14 @@ namespace PelraRa
 						processIssue(doc, null);
 				}
 			}
-			catch{}
+			catch(Exception e)
+			{
+				// A search that fails part-way says so under what it found.
+				error="\n Search stopped: "+e.Message;
+			}
 
 			new_text="";
-			new_text=build_results(p.found);
+			new_text=build_results(p.found)+error;
 			// This is set before the final refresh so that New Search is enabled again and Stop
 			// disabled.
 			thread_is_done=true;
@@ -345,6 +350,8 @@ namespace PelraRa
 				menuNewSearch.Enabled=false;
 				menuStop.Enabled=true;
 				request_to_stop=false;
+				// Set before the start, so a close in the meantime is refused as well.
+				thread_is_done=false;
 				thread.Start();
 				viewer.Focus();
 			}

@@ -236,9 +236,9 @@ namespace PelraRa
 			pMainScroll.Left = 0;
 			pMainScroll.Top = 0;
 			pMainScroll.Width = pMain.Width;
-			// The height is the child count times ITEM_HEIGHT, and each title adds two children,
-			// so this is twice the list height until BuildCheckedList sets the exact value.
-			pMainScroll.Height = pMainScroll.Controls.Count * ITEM_HEIGHT;
+			// Each title adds two children, so the list height is half the child count times
+			// ITEM_HEIGHT, plus the same 4 pixels as in BuildCheckedList.
+			pMainScroll.Height = pMainScroll.Controls.Count / 2 * ITEM_HEIGHT + 4;
 
 			sb.Left = this.Width - sb.Width;
 			sb.Top = pMain.Top;

@@ -165,8 +165,8 @@ namespace PelraRa
 		{
 			TextViewer_Resize(this, e);
 			// Load runs when the form is first shown, so article_id must already be set by
-			// setArticle for this item to be enabled.
-			this.mnuTTS.Enabled = this.article_id.Length > 0;
+			// setArticle for Speech to be enabled.
+			this.menuItem1.Enabled = this.article_id.Length > 0;
 			viewer.Focus();
 		}
 

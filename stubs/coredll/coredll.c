@@ -5,6 +5,7 @@
  *
  * CreateProcess       prints the image and command line it was given, appends them to the file
  *                     named by ALVALIN_PROCESS_LOG when that is set, and returns TRUE.
+ * CloseHandle         returns TRUE: the stand-in hands out no handles to close.
  * SetSystemPowerState returns success.
  * GetAdaptersInfo     answers like the real call with one adapter record: an Ethernet adapter
  *                     (type 6), or a cellular one (name "Cellular Line", type 23) when
@@ -31,6 +32,11 @@ int CreateProcess(const char *image, const char *cmd_line, void *process_attribu
 			fclose(f);
 		}
 	}
+	return 1;
+}
+
+int CloseHandle(void *handle)
+{
 	return 1;
 }
 

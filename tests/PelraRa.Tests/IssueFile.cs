@@ -9,7 +9,8 @@ namespace PelraRa.Tests
 {
 	/// <summary>
 	/// Writes a small issue (.npf): layout.xml with two pages of two sections and an article on
-	/// each, the page images, and the second article's text as an entry of its own.
+	/// each, the page images, a short and narrow page image (pages/wide.png, 300 x 40) for other
+	/// layouts, and the second article's text as an entry of its own.
 	/// </summary>
 	public class IssueFile
 	{
@@ -44,8 +45,9 @@ namespace PelraRa.Tests
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			ZipOutputStream zip = new ZipOutputStream(File.Create(path));
 			Add(zip, "layout.xml", Encoding.UTF8.GetBytes(String.Format(layout, cid, date, title, word)));
-			Add(zip, "pages/1.png", Page(Color.LightYellow));
-			Add(zip, "pages/2.png", Page(Color.LightBlue));
+			Add(zip, "pages/1.png", Page(Color.LightYellow, 500, 700));
+			Add(zip, "pages/2.png", Page(Color.LightBlue, 500, 700));
+			Add(zip, "pages/wide.png", Page(Color.LightGreen, 300, 40));
 			Add(zip, "texts/cup.txt", Encoding.UTF8.GetBytes("The home team won the cup."));
 			zip.Close();
 		}
@@ -57,12 +59,12 @@ namespace PelraRa.Tests
 			zip.CloseEntry();
 		}
 
-		static byte[] Page(Color c)
+		static byte[] Page(Color c, int width, int height)
 		{
-			Bitmap b = new Bitmap(500, 700);
+			Bitmap b = new Bitmap(width, height);
 			Graphics g = Graphics.FromImage(b);
 			g.Clear(c);
-			g.FillRectangle(Brushes.Black, 50, 250, 400, 200);
+			g.FillRectangle(Brushes.Black, width / 10, height * 5 / 14, width * 4 / 5, height * 2 / 7);
 			g.Dispose();
 			MemoryStream ms = new MemoryStream();
 			b.Save(ms, ImageFormat.Png);

@@ -109,7 +109,7 @@ namespace PelraRa.Tests
 			string second = Stored(folder, "Daily 02-Dec-26.npf", 3);
 			ArrayList asked = new ArrayList();
 			ArrayList rows = null;
-			bool kept_after_no = false;
+			bool kept_after_no = false, released = true;
 			Ui.When("AlvaLin", delegate(Form f)
 			{
 				Key(f, Keys.Down);
@@ -120,8 +120,13 @@ namespace PelraRa.Tests
 				Assert.Equal((int)FileActions.DELETE, item.actions[item.action_index]);
 				Key(f, Keys.Return);
 				kept_after_no = File.Exists(second);
+				// the refreshed list frees each row it does not keep
+				Panel list = (Panel)Ui.Get(f, "pMainScroll");
+				ArrayList before = new ArrayList(list.Controls);
 				Key(f, Keys.Return);
 				rows = Rows(f);
+				foreach (Control row in before)
+					released &= row.IsDisposed || list.Controls.Contains(row);
 				f.Close();
 			});
 			Ui.Answer(asked, DialogResult.No);
@@ -129,6 +134,7 @@ namespace PelraRa.Tests
 			Ui.Run(Ui.Main);
 
 			Assert.True(kept_after_no);
+			Assert.True(released);
 			Assert.False(File.Exists(second));
 			Assert.Equal("Are you sure you want to delete 'Daily' 02-Dec-26 ?", asked[0]);
 			Assert.Equal(new string[] { "Daily 01-Dec-26" }, rows.ToArray());

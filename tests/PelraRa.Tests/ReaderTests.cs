@@ -80,11 +80,13 @@ namespace PelraRa.Tests
 		}
 
 		/// <summary>
-		/// The issue with a second article on the first page, with no image, right under the
-		/// first one's text (100 400 400 100).
+		/// The issue with a second article on the first page, with no image and no region id,
+		/// right under the first one's text (100 400 400 100), and a region whose rect does not
+		/// parse.
 		/// </summary>
 		static string Roads = IssueFile.Layout.Replace("</articles>", "<article title='Roads close' subtitle='' subsection='' byline='' dateline='' copyright=''>" +
-			"<regions><region page='1' rect='100 400 400 100' guid='g-roads' role='Text'/></regions><text>Roads shut.</text></article></articles>");
+			"<regions><region page='1' rect='100 400 400 100' guid='' role='Text'/><region page='1' rect='100 500 400 x' guid='g-roads' role='Text'/></regions>" +
+			"<text>Roads shut.</text></article></articles>");
 
 		/// <summary>
 		/// Reads the first row's issue and closes the main window behind its viewer.
@@ -102,7 +104,7 @@ namespace PelraRa.Tests
 			string folder = MainWindowTests.HomeWithService();
 			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), Roads, "D1", "01/12/2026", "Daily", "muddy");
 			string menu = null;
-			bool room = false, title_seen = false, back = false;
+			bool room = false, title_seen = false, back = false, speech = true, close = false;
 			Ui.When("AlvaLin", Read);
 			Ui.When("PageViewer", delegate(Form f)
 			{
@@ -114,6 +116,9 @@ namespace PelraRa.Tests
 			{
 				foreach (MenuItem mi in f.Menu.MenuItems)
 					menu += mi.Text + ";";
+				// with no region id there is nothing to speak, but the viewer still closes
+				speech = ((MenuItem)Ui.Get(f, "menuItem1")).Enabled;
+				close = ((MenuItem)Ui.Get(f, "mnuTTS")).Enabled;
 				room = f.Height - f.ClientSize.Height >= SystemInformation.CaptionHeight + SystemInformation.MenuHeight;
 				ViewerControl viewer = (ViewerControl)Ui.Get(f, "viewer");
 				// the title's first word, in bold
@@ -124,6 +129,8 @@ namespace PelraRa.Tests
 			Ui.Run(Ui.Main);
 
 			Assert.Equal("Close;Speech;", menu);
+			Assert.False(speech);
+			Assert.True(close);
 			Assert.True(room);
 			Assert.True(title_seen);
 			Assert.True(back);
@@ -157,6 +164,54 @@ namespace PelraRa.Tests
 			Ui.Run(Ui.Main);
 
 			Assert.Equal("Rivers rise;Roads close;Rivers rise;Roads close;", selected);
+		}
+
+		/// <summary>
+		/// The issue with no image on its first page and the short, narrow one on its second.
+		/// </summary>
+		static string Small = IssueFile.Layout.Replace("pages/1.png", "").Replace("pages/2.png", "pages/wide.png");
+
+		[Fact]
+		public void Pages_without_an_image_or_smaller_than_the_view_open_and_scroll_no_further_than_their_edges()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			IssueFile.Make(Path.Combine(folder, "Daily 01-Dec-26.npf"), Small, "D1", "01/12/2026", "Daily", "muddy");
+			string seen = "";
+			Ui.When("AlvaLin", Read);
+			Ui.When("PageViewer", delegate(Form f)
+			{
+				PageViewer viewer = (PageViewer)f;
+				PageControl page = (PageControl)Ui.Get(f, "page");
+				Ui.Call(f, "tbZoom_Click", null, EventArgs.Empty);
+				seen += (page.image == null) + ";";
+				Ui.Call(f, "tbRight_Click", null, EventArgs.Empty);
+				ScrollBar down = (ScrollBar)Ui.Get(page, "vsb"), across = (ScrollBar)Ui.Get(page, "hsb");
+				viewer.PageViewer_KeyDown(page, new KeyEventArgs(Keys.Down));
+				seen += page.y_offset + "," + down.Value + ";";
+				Ui.Call(f, "tbZoom_Click", null, EventArgs.Empty);
+				viewer.PageViewer_KeyDown(page, new KeyEventArgs(Keys.Right));
+				seen += page.x_offset + "," + across.Value + ";";
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+
+			Assert.Equal("True;0,0;0,0;", seen);
+		}
+
+		[Fact]
+		public void An_issue_file_opened_after_another_counts_its_own_pages()
+		{
+			string folder = MainWindowTests.HomeWithService();
+			string two = Path.Combine(folder, "Daily 01-Dec-26.npf"), one = Path.Combine(folder, "Daily 02-Dec-26.npf");
+			IssueFile.Make(two, "D1", "01/12/2026", "Daily", "muddy");
+			IssueFile.Make(one, IssueFile.Layout.Replace("<page number='2'", "<notapage number='2'"), "D1", "02/12/2026", "Daily", "muddy");
+			MobileNewspaperFile doc = new MobileNewspaperFile();
+			doc.Open(two, false);
+			int first = doc.getNumberOfPages();
+			doc.Open(one, false);
+
+			Assert.Equal(2, first);
+			Assert.Equal(1, doc.getNumberOfPages());
 		}
 	}
 }

@@ -154,6 +154,34 @@ namespace PelraRa.Tests
 		}
 
 		[Fact]
+		public void After_an_issue_came_from_its_second_URL_the_next_message_starts_at_its_first()
+		{
+			using (NewsService ns = new NewsService())
+			using (IssueServer files = new IssueServer(ns.IssueFile("EVENING-20261202.npf")))
+			{
+				Service s = ns.HomeWithService("pda");
+				Message m = Queue(s, files.Url + "first/e.npf");
+				m.urls.Add(files.Url + "second/e.npf");
+				m.flash();
+				files.FailingGets = 1;
+				Order(ns, s, "HERALD", "");
+				ArrayList rows = null;
+				Ui.When("AlvaLin", delegate(Form f)
+				{
+					Ui.Click(f, "menuUpdate");
+					Ui.WaitForUpdate(f);
+					rows = MainWindowTests.Rows(f);
+					f.Close();
+				});
+				Ui.Run(Ui.Main);
+
+				Assert.Equal(2, files.Ranges.Count);
+				Assert.Contains("Evening Post 02-Dec-26", rows.ToArray());
+				Assert.Contains("Morning Herald 02-Dec-26", rows.ToArray());
+			}
+		}
+
+		[Fact]
 		public void Abort_during_a_download_leaves_the_rows_waiting_and_Delete_drops_a_queued_message()
 		{
 			using (NewsService ns = new NewsService())
