@@ -50,6 +50,10 @@ namespace PelraRa.Tests
 			}
 			Thread t = new Thread(new ThreadStart(delegate
 			{
+				// Mono's WinForms context posts to a control of the first UI thread, which has ended
+				// when a later run starts: the web requests' inner continuations would then never
+				// run. The program has one UI thread; each run here has its own, with no context.
+				WindowsFormsSynchronizationContext.AutoInstall = false;
 				timer = new System.Windows.Forms.Timer();
 				timer.Interval = 100;
 				timer.Tick += new EventHandler(Tick);
