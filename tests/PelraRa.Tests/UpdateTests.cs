@@ -89,6 +89,24 @@ namespace PelraRa.Tests
 		}
 
 		/// <summary>
+		/// Starts the program, presses Update and returns the main window's rows once the run
+		/// has ended.
+		/// </summary>
+		static ArrayList Update()
+		{
+			ArrayList rows = null;
+			Ui.When("AlvaLin", delegate(Form f)
+			{
+				Ui.Click(f, "menuUpdate");
+				Ui.WaitForUpdate(f);
+				rows = MainWindowTests.Rows(f);
+				f.Close();
+			});
+			Ui.Run(Ui.Main);
+			return rows;
+		}
+
+		/// <summary>
 		/// Queues a message of the Evening Post issue of 02-Dec-26, to be downloaded from url.
 		/// </summary>
 		static Message Queue(Service s, string url)
@@ -165,15 +183,7 @@ namespace PelraRa.Tests
 				m.flash();
 				files.FailingGets = 1;
 				Order(ns, s, "HERALD", "");
-				ArrayList rows = null;
-				Ui.When("AlvaLin", delegate(Form f)
-				{
-					Ui.Click(f, "menuUpdate");
-					Ui.WaitForUpdate(f);
-					rows = MainWindowTests.Rows(f);
-					f.Close();
-				});
-				Ui.Run(Ui.Main);
+				ArrayList rows = Update();
 
 				Assert.Equal(2, files.Ranges.Count);
 				Assert.Contains("Evening Post 02-Dec-26", rows.ToArray());
@@ -259,15 +269,7 @@ namespace PelraRa.Tests
 				Order(ns, s, "HERALD", "");
 				Options.max_issues_at_once = 1;
 				Options.flash();
-				ArrayList rows = null;
-				Ui.When("AlvaLin", delegate(Form f)
-				{
-					Ui.Click(f, "menuUpdate");
-					Ui.WaitForUpdate(f);
-					rows = MainWindowTests.Rows(f);
-					f.Close();
-				});
-				Ui.Run(Ui.Main);
+				ArrayList rows = Update();
 
 				Assert.Equal(new object[] { "Morning Herald 02-Dec-26" }, rows.ToArray());
 				Assert.Empty(Directory.GetFiles(Options.queue_folder));
