@@ -175,8 +175,21 @@ namespace PelraRa.Tests
 		/// </summary>
 		public static void WaitForUpdate(Form main)
 		{
-			Until(delegate { return Get(main, "status").ToString() == "INIT"; });
+			Until(delegate { return Get(main, "status").ToString() == "INIT" && Free(main); });
 			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// True when no thread of the update run holds the main window, which its callbacks lock.
+		/// A request that completes at once runs the next step on the same thread, inside the
+		/// lock, and that thread may still have a list refresh to hand to the window.
+		/// </summary>
+		public static bool Free(Form main)
+		{
+			if (!Monitor.TryEnter(main))
+				return false;
+			Monitor.Exit(main);
+			return true;
 		}
 
 		public static string MessageText(Form box)

@@ -123,11 +123,11 @@ namespace PelraRa.Tests
 		}
 
 		/// <summary>
-		/// Lets the main window's update run until its first row says it is downloading.
+		/// Lets the main window's update run until it has asked for the first issue's size.
 		/// </summary>
 		static void WaitForDownloading(Form main)
 		{
-			Ui.Until(delegate { return MainWindowTests.Rows(main)[0].ToString().EndsWith("Downloading..."); });
+			Ui.Until(delegate { return Ui.Get(main, "status").ToString() == "GET_LENGTH_GET_RESPONSE" && Ui.Free(main); });
 		}
 
 		[Fact]
