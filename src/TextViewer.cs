@@ -13,11 +13,11 @@ namespace PelraRa
 	public class TextViewer : System.Windows.Forms.Form
 	{
 		private MainMenu menu;
-		private MenuItem mnuTTS;
+		private MenuItem menuClose;
 
 		private ToolBar toolBar1;
 		public MobileNewspaperFile doc;
-        private MenuItem menuItem1;
+        private MenuItem menuSpeech;
         private XmlNode page_node;
         private Bitmap thumbnail;
 
@@ -61,26 +61,26 @@ namespace PelraRa
 		private void InitializeComponent()
 		{
             this.menu = new System.Windows.Forms.MainMenu();
-            this.mnuTTS = new System.Windows.Forms.MenuItem();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.menuClose = new System.Windows.Forms.MenuItem();
+            this.menuSpeech = new System.Windows.Forms.MenuItem();
             this.toolBar1 = new System.Windows.Forms.ToolBar();
             this.sbViewer = new System.Windows.Forms.VScrollBar();
             this.SuspendLayout();
             // 
             // menu
             // 
-            this.menu.MenuItems.Add(this.mnuTTS);
-            this.menu.MenuItems.Add(this.menuItem1);
+            this.menu.MenuItems.Add(this.menuClose);
+            this.menu.MenuItems.Add(this.menuSpeech);
             // 
-            // mnuTTS
+            // menuClose
             // 
-            this.mnuTTS.Text = "Close";
-            this.mnuTTS.Click += new EventHandler(this.menuItem1_Click_1);
+            this.menuClose.Text = "Close";
+            this.menuClose.Click += new EventHandler(this.menuClose_Click);
             // 
-            // menuItem1
+            // menuSpeech
             // 
-            this.menuItem1.Text = "Speech";
-            this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click_2);
+            this.menuSpeech.Text = "Speech";
+            this.menuSpeech.Click += new System.EventHandler(this.menuSpeech_Click);
             // 
             // toolBar1
             // 
@@ -135,7 +135,7 @@ namespace PelraRa
 			}
 		}
 
-        private void menuItem1_Click_1(object sender, EventArgs e)
+        private void menuClose_Click(object sender, EventArgs e)
         {
             viewer.clear();
             Close();
@@ -166,7 +166,7 @@ namespace PelraRa
 			TextViewer_Resize(this, e);
 			// Load runs when the form is first shown, so article_id must already be set by
 			// setArticle for Speech to be enabled.
-			this.menuItem1.Enabled = this.article_id.Length > 0;
+			this.menuSpeech.Enabled = this.article_id.Length > 0;
 			viewer.Focus();
 		}
 
@@ -301,7 +301,7 @@ namespace PelraRa
 			
 		}
 
-		private void menuItem1_Click_2(object sender, System.EventArgs e)
+		private void menuSpeech_Click(object sender, System.EventArgs e)
 		{
 			// Uses the ids set by setArticle; they are empty strings if setArticle never ran.
 			AlvaLin.startSpeechStream(issue_id, article_id, language);

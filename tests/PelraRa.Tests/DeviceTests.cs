@@ -54,7 +54,7 @@ namespace PelraRa.Tests
 			});
 			Ui.When("TextViewer", delegate(Form f)
 			{
-				Ui.Click(f, "menuItem1");
+				Ui.Click(f, "menuSpeech");
 				f.Close();
 			});
 			Ui.Run(Ui.Main);

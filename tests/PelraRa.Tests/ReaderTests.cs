@@ -61,7 +61,7 @@ namespace PelraRa.Tests
 			Ui.When("TextViewer", delegate(Form f)
 			{
 				text = Texts((ViewerControl)Ui.Get(f, "viewer"));
-				Ui.Click(f, "mnuTTS");
+				Ui.Click(f, "menuClose");
 			});
 			Ui.Run(Ui.Main);
 
@@ -117,14 +117,14 @@ namespace PelraRa.Tests
 				foreach (MenuItem mi in f.Menu.MenuItems)
 					menu += mi.Text + ";";
 				// with no region id there is nothing to speak, but the viewer still closes
-				speech = ((MenuItem)Ui.Get(f, "menuItem1")).Enabled;
-				close = ((MenuItem)Ui.Get(f, "mnuTTS")).Enabled;
+				speech = ((MenuItem)Ui.Get(f, "menuSpeech")).Enabled;
+				close = ((MenuItem)Ui.Get(f, "menuClose")).Enabled;
 				room = f.Height - f.ClientSize.Height >= SystemInformation.CaptionHeight + SystemInformation.MenuHeight;
 				ViewerControl viewer = (ViewerControl)Ui.Get(f, "viewer");
 				// the title's first word, in bold
 				Rectangle r = (Rectangle)Ui.Get(((ArrayList)Ui.Get(viewer, "pieces"))[0], "rect");
 				title_seen = f.GetChildAtPoint(new Point(viewer.Left + r.X + 1, viewer.Top + r.Y + 1), GetChildAtPointSkip.Invisible) == viewer;
-				Ui.Click(f, "mnuTTS");
+				Ui.Click(f, "menuClose");
 			});
 			Ui.Run(Ui.Main);
 
