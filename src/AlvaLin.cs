@@ -497,8 +497,8 @@ namespace PelraRa
 			reader = new AlvaLin();
 			Application.Run(reader);
 		}
-		DateTime list_ipdate = DateTime.Now;
-		struct STATUS_PARAMTERS
+		DateTime list_update = DateTime.Now;
+		struct STATUS_PARAMETERS
 		{
 			public string text;
 			public int percents;
@@ -506,7 +506,7 @@ namespace PelraRa
 			public Message message;
 
 		}
-		STATUS_PARAMTERS status_params = new STATUS_PARAMTERS();
+		STATUS_PARAMETERS status_params = new STATUS_PARAMETERS();
 		enum ES
 		{
 			INIT,
@@ -1236,7 +1236,7 @@ namespace PelraRa
 		/// </summary>
 		void SendRequestForTheList()
 		{
-			this.list_ipdate = DateTime.Now;
+			this.list_update = DateTime.Now;
 			if(service_index >= Options.services.Count)
 			{
 				current_url = 0;
@@ -1856,7 +1856,7 @@ namespace PelraRa
 		private void timerUpdate_Tick(object sender, System.EventArgs e)
 		{
 			if(Options.auto_update && isConnectionAllowedForAutoUpdate() && 
-				list_ipdate.AddMinutes(Options.auto_update_minutes) < DateTime.Now
+				list_update.AddMinutes(Options.auto_update_minutes) < DateTime.Now
 				&& !do_not_do_update 
 				&& status == ES.INIT )
 			{

@@ -84,10 +84,10 @@ namespace PelraRa.Tests
 			{
 				ran += ((Panel)Ui.Get(f, "pStatus")).Visible ? "start " : "";
 				Ui.WaitForUpdate(f);
-				typeof(AlvaLin).GetField("list_ipdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
+				typeof(AlvaLin).GetField("list_update", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
 				Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
-				// A run started by the tick stamps list_ipdate; one that fails at once is back at INIT already.
-				ran += (DateTime)Ui.Get(f, "list_ipdate") > DateTime.Now.AddMinutes(-1) ? "timer" : "";
+				// A run started by the tick stamps list_update; one that fails at once is back at INIT already.
+				ran += (DateTime)Ui.Get(f, "list_update") > DateTime.Now.AddMinutes(-1) ? "timer" : "";
 				Ui.WaitForUpdate(f);
 				f.Close();
 			});

@@ -292,7 +292,7 @@ namespace PelraRa.Tests
 				{
 					Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
 					early = Ui.Get(f, "status").ToString() != "INIT";
-					typeof(AlvaLin).GetField("list_ipdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
+					typeof(AlvaLin).GetField("list_update", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, DateTime.Now.AddMinutes(-6));
 					Ui.Call(f, "timerUpdate_Tick", null, EventArgs.Empty);
 					Ui.WaitForUpdate(f);
 					rows = MainWindowTests.Rows(f);
