@@ -20,8 +20,8 @@ namespace PelraRa
 		public bool zoom_mode;
 
 		/// <summary>
-		/// This is both the keyboard scroll step and the scrollbars' LargeChange, which line 139
-		/// relies on.
+		/// This is both the keyboard scroll step and the scrollbars' LargeChange, which
+		/// recalc_scroll_bars relies on.
 		/// </summary>
 		int SCROLL_DELTA=24;
 		public ArrayList selected_regions = new ArrayList();
@@ -46,7 +46,7 @@ namespace PelraRa
 			hsb=new HScrollBar();
 			hsb.Location=new Point(0,0);
 			hsb.Maximum=100;
-			hsb.Name="vsb";
+			hsb.Name="hsb";
 			hsb.Size=new Size(304,14);
 			hsb.ValueChanged+=new EventHandler(hsb_ValueChanged);
 			Controls.Add(hsb);
@@ -113,7 +113,7 @@ namespace PelraRa
 		}
 
 
-		public void SetForegraundImage(Bitmap i)
+		public void SetForegroundImage(Bitmap i)
 		{
 			fg_image=null;
 			GC.Collect();

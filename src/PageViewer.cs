@@ -459,11 +459,11 @@ namespace PelraRa
                 }
                 if (page_node.Attributes["foreground"] != null)
                 {
-                    String b2gr = page_node.Attributes["foreground"].Value;
-                    if (b2gr.Length > 0)
+                    String fgr = page_node.Attributes["foreground"].Value;
+                    if (fgr.Length > 0)
                     {
                         Color trcolor = Color.White;
-                        Bitmap bmp = doc.getBitmap(b2gr, ref trcolor);
+                        Bitmap bmp = doc.getBitmap(fgr, ref trcolor);
                         // With no background the foreground becomes the base image. Otherwise it
                         // is layered on top, with the colour returned by getBitmap used as its
                         // transparent colour (white unless getBitmap changes it).
@@ -473,7 +473,7 @@ namespace PelraRa
                         }
                         else
                         {
-                            page.SetForegraundImage(bmp);
+                            page.SetForegroundImage(bmp);
                             page.SetForegroundTrColor(trcolor);
                         }
                     }
