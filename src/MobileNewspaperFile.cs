@@ -417,9 +417,9 @@ namespace PelraRa
 													// Only the first three PLTE bytes are read, which is
 													// the RGB of palette index 0. FromArgb with three
 													// values gives alpha 255.
-													case 0: bg_color = Color.FromArgb((int)b, (int)bg_color.G, (int)bg_color.B); break;
-													case 1: bg_color = Color.FromArgb((int)bg_color.R, (int)b, (int)bg_color.B); break;
-													case 2: bg_color = Color.FromArgb((int)bg_color.R, (int)bg_color.G, (int)b); break;
+													case 0: bg_color = Color.FromArgb(b, bg_color.G, bg_color.B); break;
+													case 1: bg_color = Color.FromArgb(bg_color.R, b, bg_color.B); break;
+													case 2: bg_color = Color.FromArgb(bg_color.R, bg_color.G, b); break;
 												}
 											}
 											

@@ -137,7 +137,7 @@ namespace PelraRa
 			// Fit-to-width leaves room for the vertical scrollbar. Example: Width 614, bar 14,
 			// image 1200 wide gives a scale of 0.5.
 			if(!zoom_mode && image!=null && image.Width>0)
-				scale=(double)(Width-vsb.Width)/(double)image.Width;
+				scale=(double)(Width-vsb.Width)/image.Width;
 		}
 		
 		
@@ -364,7 +364,7 @@ namespace PelraRa
 
 			// This maps region units to unscrolled control pixels at the scale the page is drawn
 			// at (recalc_scale); in zoom mode the scale is 1.
-			double k_scale= (double)(image.Width)*scale/region_source_width;
+			double k_scale= image.Width*scale/region_source_width;
 			if(parent.doc.xml!=null)
 			foreach(XmlNode articles_group in parent.doc.xml.DocumentElement.ChildNodes)
 			{				

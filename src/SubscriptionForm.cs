@@ -274,7 +274,7 @@ namespace PelraRa
 				// Index 1 relies on the template above: client-info is child 0 and request is
 				// child 1. Text nodes are not counted because whitespace is not preserved by
 				// default.
-				XmlNode request_node = (XmlNode) root.ChildNodes[1];
+				XmlNode request_node = root.ChildNodes[1];
 
 				XmlElement authenticationNode = doc.CreateElement( "authentication" );
 				request_node.AppendChild( authenticationNode );
@@ -407,7 +407,7 @@ namespace PelraRa
 				XmlDocument doc = new XmlDocument();
 				doc.LoadXml( "<nd version='1.0'>\r\n\t<client-info>\r\n\t\t<software>AlvaLin Mobile</software>\r\n\t\t<version>" + Options.getVersion() + "</version>\r\n\t\t<client-type>Mobile</client-type>\r\n\t</client-info>\r\n\t<request type='change-subscription' id='0'/>\r\n</nd>\r\n" );
 				XmlNode root = doc.DocumentElement;
-				XmlNode request_node = (XmlNode) root.ChildNodes[1];
+				XmlNode request_node = root.ChildNodes[1];
 
 				XmlElement authenticationNode = doc.CreateElement( "authentication" );
 				request_node.AppendChild( authenticationNode );
