@@ -79,7 +79,7 @@ namespace PelraRa
 							size = 2048;
 
 						byte[]
-							data = new byte[2048];
+							data = new byte[size];
 
 						while (true)
 						{
@@ -466,10 +466,8 @@ namespace PelraRa
 				}
 
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				string
-					s = ex.Message;
 				bm = null;
 			}
 
