@@ -47,7 +47,7 @@ namespace PelraRa
 			viewer.ForeColor=sbViewer.ForeColor=Color.Black;
 
 			
-			viewer.onAncor+=new ViewerControl.AncorEvent(onAncor);
+			viewer.onAnchor+=new ViewerControl.AnchorEvent(onAnchor);
 			
 			viewer.READ_LINE=0;
 			viewer.MARGIN=2;
@@ -311,7 +311,7 @@ namespace PelraRa
 			return result;
 		}
 
-		private void onAncor(int i)
+		private void onAnchor(int i)
 		{
 			// Anchor i is the i-th link, and build_results emits one link per item in p.found
 			// order.

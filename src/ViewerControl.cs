@@ -9,12 +9,12 @@ namespace PelraRa
 	/// Shows marked-up text word-wrapped to its width, with images above it, and scrolls with the
 	/// VScrollBar it is given, a line at a time. The markup is "b" for bold, "a" for a link and
 	/// "hr" for a rule, each written in angle brackets, and new lines. A tap on the i-th link
-	/// raises onAncor(i).
+	/// raises onAnchor(i).
 	/// </summary>
 	public class ViewerControl : Control
 	{
-		public delegate void AncorEvent(int i);
-		public event AncorEvent onAncor;
+		public delegate void AnchorEvent(int i);
+		public event AnchorEvent onAnchor;
 
 		/// <summary>
 		/// The line shown at the top, where reading goes on; the scroll bar moves it.
@@ -287,8 +287,8 @@ namespace PelraRa
 			foreach(Piece p in pieces)
 				if(p.link >= 0 && p.rect.Contains(e.X, e.Y + offset))
 				{
-					if(onAncor != null)
-						onAncor(p.link);
+					if(onAnchor != null)
+						onAnchor(p.link);
 					return;
 				}
 		}
