@@ -1046,7 +1046,7 @@ namespace PelraRa
 								bool IsFoundInQueue = (bool)this.Invoke(d,new object[]{m.id});
 								if(!IsFoundInQueue)
 								{
-									m.flash();
+									m.flush();
 									AddMessageDelegate d2 = new AddMessageDelegate(AddMessageProc);
 									this.Invoke(d2,new object[] {m});
 								}

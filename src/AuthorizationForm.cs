@@ -188,7 +188,7 @@ namespace PelraRa
 					Options.services.Add(s);
 					Directory.CreateDirectory(Options.getServiceIssuesFolder(s.Name));
 				}
-				Options.flash();
+				Options.flush();
 				Cursor.Current = Cursors.Default;
 				this.DialogResult = DialogResult.OK;
 				this.Close();

@@ -21,7 +21,7 @@ namespace PelraRa
 		/// <summary>
 		/// Saves the message as XML at message_file_name.
 		/// </summary>
-		public void flash()
+		public void flush()
 		{
 			XmlTextWriter w = new XmlTextWriter(message_file_name, System.Text.Encoding.UTF8);
 			w.WriteStartElement("message");

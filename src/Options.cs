@@ -8,7 +8,7 @@ namespace PelraRa
 {
 	/// <summary>
 	/// The program's settings, kept in options.xml in its folder; every form reads and writes them
-	/// here. init loads them and flash saves them all, the services included.
+	/// here. init loads them and flush saves them all, the services included.
 	/// </summary>
 	public class Options
 	{
@@ -80,7 +80,7 @@ namespace PelraRa
 				Directory.CreateDirectory(getServiceIssuesFolder(s.Name));
 		}
 
-		public static void flash()
+		public static void flush()
 		{
 			Directory.CreateDirectory(folder);
 			XmlTextWriter w = new XmlTextWriter(SettingsFile(), System.Text.Encoding.UTF8);
@@ -125,7 +125,7 @@ namespace PelraRa
 			if(client_number == null)
 			{
 				client_number = Guid.NewGuid().ToString("N").ToUpper();
-				flash();
+				flush();
 			}
 			return client_number;
 		}

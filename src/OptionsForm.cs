@@ -361,7 +361,7 @@ namespace PelraRa
             {
                 Options.download_folder = f.SelectedPath;
                 tbDownloadFolder.Text = Options.download_folder;
-                Options.flash();
+                Options.flush();
             }
             f.Dispose();
         }
@@ -377,7 +377,7 @@ namespace PelraRa
         private void tbMaxIssues_TextChanged(object sender, System.EventArgs e)
         {
             // Fires on every keystroke and also when Load fills the box, so each accepted value is
-            // written and flashed right away.
+            // written and flushed right away.
             try
             {            
                 int x = int.Parse(tbMaxIssues.Text);            
@@ -386,7 +386,7 @@ namespace PelraRa
                 if (x>=1)
                 {
                     Options.max_issues_to_store = x;
-                    Options.flash();
+                    Options.flush();
                 }
             }
             catch (Exception){}
@@ -400,14 +400,14 @@ namespace PelraRa
             // update is on; the same rule is repeated in the update-on-start handler, so change
             // both together.
             chAllowGPRS.Enabled = Options.update_on_start | tbAutoUpdate.Enabled;
-            Options.flash(); 
+            Options.flush(); 
         }
 
         private void chUpdateOnStart_CheckStateChanged(object sender, System.EventArgs e)
         {
             Options.update_on_start = chUpdateOnStart.Checked;
             chAllowGPRS.Enabled = Options.update_on_start | tbAutoUpdate.Enabled;
-            Options.flash(); 
+            Options.flush(); 
         }
 
         private void tbAutoUpdate_TextChanged(object sender, System.EventArgs e)
@@ -421,7 +421,7 @@ namespace PelraRa
                 if (x>=5)
                 {
                     Options.auto_update_minutes = x;
-                    Options.flash();
+                    Options.flush();
                 }
             }
             catch(Exception){}
@@ -435,7 +435,7 @@ namespace PelraRa
                 if (x>=1)
                 {
                     Options.max_issues_at_once = x;
-                    Options.flash();
+                    Options.flush();
                 }
             }
             catch (Exception){}
@@ -444,7 +444,7 @@ namespace PelraRa
         private void chAllowGPRS_CheckStateChanged(object sender, System.EventArgs e)
         {
             Options.allow_automatic_GPRS = chAllowGPRS.Checked;
-            Options.flash();
+            Options.flush();
         }
 
     }

@@ -643,7 +643,7 @@ namespace PelraRa
 
 		private void SubscriptionForm_Closed(object sender, System.EventArgs e)
 		{
-			Options.flash();
+			Options.flush();
 		}
 
 		private void menuClose_Click(object sender, System.EventArgs e)

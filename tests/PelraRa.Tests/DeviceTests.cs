@@ -77,7 +77,7 @@ namespace PelraRa.Tests
 			Options.update_on_start = Options.auto_update = true;
 			Options.auto_update_minutes = 5;
 			Options.service_url = "http://127.0.0.1:1/";
-			Options.flash();
+			Options.flush();
 			Environment.SetEnvironmentVariable("ALVALIN_ADAPTER", adapter);
 			string ran = "";
 			Ui.When("AlvaLin", delegate(Form f)

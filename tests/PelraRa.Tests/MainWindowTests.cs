@@ -24,7 +24,7 @@ namespace PelraRa.Tests
 			s.ActivationNumber = "A1";
 			s.Url = "https://127.0.0.1:1";
 			Options.services.Add(s);
-			Options.flash();
+			Options.flush();
 			return Options.getServiceIssuesFolder("Daily");
 		}
 
@@ -49,7 +49,7 @@ namespace PelraRa.Tests
 		{
 			string folder = HomeWithService();
 			Options.max_issues_to_store = 2;
-			Options.flash();
+			Options.flush();
 			string oldest = Stored(folder, "Daily 01-Dec-26.npf", 3);
 			Stored(folder, "Daily 02-Dec-26.npfr", 2);
 			Stored(folder, "Daily 03-Dec-26.npf", 1);
@@ -60,7 +60,7 @@ namespace PelraRa.Tests
 			m.parameters["title"] = "Evening";
 			m.parameters["issue-id"] = "E120261205000000" + "00031001";
 			m.urls.Add("http://127.0.0.1:1/e.npf");
-			m.flash();
+			m.flush();
 
 			ArrayList rows = null;
 			string menus = "";
@@ -83,7 +83,7 @@ namespace PelraRa.Tests
 		{
 			Ui.NewHome();
 			Options.init();
-			Options.flash();
+			Options.flush();
 			string title = null;
 			Ui.When("AuthorizationForm", delegate(Form f)
 			{

@@ -71,7 +71,7 @@ namespace PelraRa.Tests
 			Ui.NewHome();
 			Options.init();
 			Options.service_url = Url;
-			Options.flash();
+			Options.flush();
 		}
 
 		/// <summary>
@@ -89,7 +89,7 @@ namespace PelraRa.Tests
 			s.Url = doc.DocumentElement["response"]["url"].InnerText;
 			s.ActivationNumber = doc.DocumentElement["response"]["activation-number"].InnerText;
 			Options.services.Add(s);
-			Options.flash();
+			Options.flush();
 			return s;
 		}
 	}

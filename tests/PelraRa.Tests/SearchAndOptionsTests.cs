@@ -214,7 +214,7 @@ namespace PelraRa.Tests
 		{
 			MainWindowTests.HomeWithService();
 			Options.update_on_start = Options.allow_automatic_GPRS = true;
-			Options.flash();
+			Options.flush();
 			bool shown = false, enabled = false;
 			Ui.When("AlvaLin", delegate(Form f)
 			{

@@ -118,7 +118,7 @@ namespace PelraRa.Tests
 			m.parameters["title"] = "Evening Post";
 			m.parameters["issue-id"] = "EVENING20261202000000" + "00011001";
 			m.urls.Add(url);
-			m.flash();
+			m.flush();
 			return m;
 		}
 
@@ -180,7 +180,7 @@ namespace PelraRa.Tests
 				Service s = ns.HomeWithService("pda");
 				Message m = Queue(s, files.Url + "first/e.npf");
 				m.urls.Add(files.Url + "second/e.npf");
-				m.flash();
+				m.flush();
 				files.FailingGets = 1;
 				Order(ns, s, "HERALD", "");
 				ArrayList rows = Update();
@@ -268,7 +268,7 @@ namespace PelraRa.Tests
 				Order(ns, s, "EVENING", "");
 				Order(ns, s, "HERALD", "");
 				Options.max_issues_at_once = 1;
-				Options.flash();
+				Options.flush();
 				ArrayList rows = Update();
 
 				Assert.Equal(new object[] { "Morning Herald 02-Dec-26" }, rows.ToArray());
@@ -285,7 +285,7 @@ namespace PelraRa.Tests
 				Order(ns, s, "HERALD", "");
 				Options.auto_update = true;
 				Options.auto_update_minutes = 5;
-				Options.flash();
+				Options.flush();
 				bool early = true;
 				ArrayList rows = null;
 				Ui.When("AlvaLin", delegate(Form f)
