@@ -278,12 +278,12 @@ namespace PelraRa
 
 				XmlElement authenticationNode = doc.CreateElement( "authentication" );
 				request_node.AppendChild( authenticationNode );
-				XmlElement eNoded = doc.CreateElement( "client-number" );
-				eNoded.InnerText = Options.GetClientNumber();
-				authenticationNode.AppendChild( eNoded );
-				eNoded = doc.CreateElement( "activation-number" );
-				eNoded.InnerText = service.ActivationNumber;
-				authenticationNode.AppendChild( eNoded );
+				XmlElement element = doc.CreateElement( "client-number" );
+				element.InnerText = Options.GetClientNumber();
+				authenticationNode.AppendChild( element );
+				element = doc.CreateElement( "activation-number" );
+				element.InnerText = service.ActivationNumber;
+				authenticationNode.AppendChild( element );
 
 				request = (HttpWebRequest) HttpWebRequest.Create( Options.service_url );
 				
@@ -411,12 +411,12 @@ namespace PelraRa
 
 				XmlElement authenticationNode = doc.CreateElement( "authentication" );
 				request_node.AppendChild( authenticationNode );
-				XmlElement eNoded = doc.CreateElement( "client-number" );
-				eNoded.InnerText = Options.GetClientNumber();
-				authenticationNode.AppendChild( eNoded );
-				eNoded = doc.CreateElement( "activation-number" );
-				eNoded.InnerText = service.ActivationNumber;
-				authenticationNode.AppendChild( eNoded );
+				XmlElement element = doc.CreateElement( "client-number" );
+				element.InnerText = Options.GetClientNumber();
+				authenticationNode.AppendChild( element );
+				element = doc.CreateElement( "activation-number" );
+				element.InnerText = service.ActivationNumber;
+				authenticationNode.AppendChild( element );
 
 				foreach( TitleEntry te in titles )
 				{
@@ -424,16 +424,16 @@ namespace PelraRa
 					// order are sent.
 					if( te.subscribed != te.subscribed_original || te.ordered )
 					{
-						eNoded = doc.CreateElement( "newspaper" );
+						element = doc.CreateElement( "newspaper" );
 						XmlAttribute attr = doc.CreateAttribute( "cid" );
 						attr.Value = te.CID;
-						eNoded.Attributes.Append( attr );
+						element.Attributes.Append( attr );
 
 						if( te.subscribed != te.subscribed_original )
 						{
 							attr = doc.CreateAttribute( "action" );
 							attr.Value = te.subscribed ? "subscribe" : "unsubscribe";
-							eNoded.Attributes.Append( attr );
+							element.Attributes.Append( attr );
 
 							if( te.subscribed )
 								subscribed_new ++;
@@ -448,9 +448,9 @@ namespace PelraRa
 						{
 							attr = doc.CreateAttribute( "send-latest-issue" );
 							attr.Value = te.ordered ? "1" : "0";
-							eNoded.Attributes.Append( attr );
+							element.Attributes.Append( attr );
 							
-							request_node.AppendChild( eNoded );
+							request_node.AppendChild( element );
 							
 							if( te.ordered )
 								ordered ++;
