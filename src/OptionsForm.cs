@@ -330,18 +330,18 @@ namespace PelraRa
         {
         }
 
-        private static int RL = 5;
+        private static int GAP = 5;
         private void OptionsForm_Resize(object sender, System.EventArgs e)
         {
             // We need to resize all this
             tab.Width  = this.Width;
             tab.Height = this.Height;
             // size 
-            listServices.Height = this.Height-listServices.Top-RL-20;
+            listServices.Height = this.Height-listServices.Top-GAP-20;
             listServices.Width  = this.Width - listServices.Left*2;
             // location
             bDLF.Left = this.Width - 10 - bDLF.Width;
-            tbDownloadFolder.Width =  bDLF.Left - tbDownloadFolder.Left - RL;
+            tbDownloadFolder.Width =  bDLF.Left - tbDownloadFolder.Left - GAP;
             tbMaxIssues.Left = this.Width - 10 - tbMaxIssues.Width;
             label3.Width = tbMaxIssues.Left-label3.Left;
             tbMaxAtOnce.Left = this.Width- 10 - tbMaxAtOnce.Width;
