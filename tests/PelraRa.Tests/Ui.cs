@@ -175,8 +175,17 @@ namespace PelraRa.Tests
 		/// </summary>
 		public static void WaitForUpdate(Form main)
 		{
-			Until(delegate { return Get(main, "status").ToString() == "INIT" && Free(main); });
+			WaitForState(main, "INIT");
 			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// Lets the main window's update run until it reaches that state and its thread has let
+		/// go of the window.
+		/// </summary>
+		public static void WaitForState(Form main, string state)
+		{
+			Until(delegate { return Get(main, "status").ToString() == state && Free(main); });
 		}
 
 		/// <summary>
@@ -184,7 +193,7 @@ namespace PelraRa.Tests
 		/// A request that completes at once runs the next step on the same thread, inside the
 		/// lock, and that thread may still have a list refresh to hand to the window.
 		/// </summary>
-		public static bool Free(Form main)
+		static bool Free(Form main)
 		{
 			if (!Monitor.TryEnter(main))
 				return false;

@@ -127,7 +127,7 @@ namespace PelraRa.Tests
 		/// </summary>
 		static void WaitForDownloading(Form main)
 		{
-			Ui.Until(delegate { return Ui.Get(main, "status").ToString() == "GET_LENGTH_GET_RESPONSE" && Ui.Free(main); });
+			Ui.WaitForState(main, "GET_LENGTH_GET_RESPONSE");
 		}
 
 		[Fact]
